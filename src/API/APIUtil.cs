@@ -1,0 +1,205 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Net;
+using System.Text;
+using System.Windows;
+using SolvaRen.Util;
+
+namespace SolvaRen.API
+{
+    class APIUtil
+    {
+        public static CookieContainer coockie = null;
+        public static string comUrl = "http://service.example/api";
+        public static JObject userInfo = null;
+
+        public static string token;
+
+        public static JObject pushSearchOrderLog(int num, string company, string content)
+        {
+            JObject data = new JObject();
+            data.Add("order_num", num);
+            data.Add("company", company);
+            data.Add("note", content);
+            var obj = JsonUrl(comUrl + "/pushSearchOrderLog", "POST", data, getCookie());
+            return obj;
+        }
+        public static JObject register(string code, string phone, string password)
+        {
+            JObject data = new JObject();
+            data.Add("password", password);
+            data.Add("code", code);
+            var obj = JsonUrl(comUrl + "/register", "POST", data, getCookie());
+            return obj;
+        }
+
+        public static JObject forget(string code, string phone, string password)
+        {
+            JObject data = new JObject();
+            data.Add("password", password);
+            data.Add("code", code);
+            var obj = JsonUrl(comUrl + "/forget", "POST", data, getCookie());
+            return obj;
+        }
+
+        public static JObject registerPhoneCode(string phone)
+        {
+            JObject data = new JObject();
+            data.Add("phone", phone);
+            var obj = JsonUrl(comUrl + "/sendPhoneCodeRegister", "POST", data, getCookie());
+            return obj;
+        }
+
+        public static JObject forgetPhoneCode(string phone)
+        {
+            JObject data = new JObject();
+            data.Add("phone", phone);
+            var obj = JsonUrl(comUrl + "/sendPhoneCodeForget", "POST", data, getCookie());
+            return obj;
+        }
+
+        public static void loginOut()
+        {
+            var obj = JsonUrl(comUrl + "/loginOut", "POST", null, getCookie());
+            return;
+        }
+
+        public static bool getUserInfo()
+        {
+            JObject data = new JObject();
+            data.Add("token", token);
+            var obj = JsonUrl(comUrl + "/getUserInfo", "POST", data, getCookie());
+            bool notLogin = true;
+            if (!(bool)obj["success"])
+            {
+                MessageBox.Show(obj["message"].ToString(), "提示");
+                notLogin = false;
+            }
+            else
+            {
+                userInfo = (JObject)obj["data"];
+                Common.userPhone = userInfo["phone"].ToString();
+            }
+            if (!notLogin)
+            {
+                Common.login = false;
+                Common.needUpdateRate = false;
+                coockie = null;
+                loginOut();
+                return false;
+            }
+            return true;
+        }
+
+        public static string AliState()
+        {
+            var obj = JsonUrl(comUrl + "/geAliAPIState", "POST", null, getCookie());
+            if (!(bool)obj["success"])
+            {
+                return "";
+            }
+            return (string)obj["data"]["state"];
+        }
+
+        public static JObject getVipMenu()
+        {
+            var obj = JsonUrl(comUrl + "/getVipMenu", "POST", null, getCookie());
+            return obj;
+        }
+
+        public static string getConfigKeyRemark(string key)
+        {
+            var obj = JsonUrl(comUrl + "/getConfigVal/" + key, "POST", null, getCookie());
+            if (!(bool)obj["success"])
+            {
+                return "";
+            }
+            return (string)obj["data"]["remark"];
+        }
+
+        public static JObject getVipOrder()
+        {
+            var obj = JsonUrl(comUrl + "/getVipOrder", "POST", null, getCookie());
+            return obj;
+        }
+
+        public static bool getZhuZhuYunKey()
+        {
+            var obj = JsonUrl(comUrl + "/getZhuZhuYunKey", "POST", null, getCookie());
+            if (!(bool)obj["success"])
+            {
+                return false;
+            }
+            Common.ZHUZHUYUN_APPPID = (string)obj["data"]["appid"];
+            Common.ZHUZHUYUN_OUTERID = (string)obj["data"]["outerid"];
+            return true;
+        }
+
+        public static JObject vipPay(string type, string vipId, string pirce)
+        {
+            var obj = JsonUrl(comUrl + "/vipPay/" + type + "/" + vipId + "/" + pirce + "", "POST", null, getCookie());
+            return obj;
+        }
+
+        public static JObject login(string phone, string password)
+        {
+            JObject data = new JObject();
+            data.Add("phone", phone);
+            data.Add("password", password);
+            var obj = JsonUrl(comUrl + "/login", "POST", data, getCookie());
+            return obj;
+        }
+
+        public static CookieContainer getCookie()
+        {
+            if (coockie == null)
+            {
+                coockie = new CookieContainer();
+            }
+            return coockie;
+        }
+
+        public static JObject JsonUrl(string url, string type, JObject jsonData, CookieContainer cookie)
+        {
+            var returnString = string.Empty;
+            var request = (HttpWebRequest)WebRequest.Create(url);
+            request.Method = type;
+            if (cookie != null)
+                request.CookieContainer = cookie;
+            request.Timeout = 10000;
+            request.ContentType = "application/json";
+
+            try
+            {
+                if (jsonData != null)
+                {
+                    byte[] byteData = Encoding.UTF8.GetBytes(jsonData.ToString());
+                    request.ContentLength = byteData.Length;
+
+                    using (var writeStream = request.GetRequestStream())
+                    {
+                        writeStream.Write(byteData, 0, byteData.Length);
+                        writeStream.Close();
+                    }
+                }
+
+                var response = (HttpWebResponse)request.GetResponse();
+                var responseStream = response.GetResponseStream();
+
+                using (var readStream = new System.IO.StreamReader(responseStream, Encoding.UTF8))
+                {
+                    returnString = readStream.ReadToEnd();
+                }
+                return JObject.Parse(returnString);
+            }
+            catch (Exception)
+            {
+                JObject dataO = new JObject();
+                dataO.Add("success", false);
+                dataO.Add("message", "服务器开小差了，请稍等再试吧！");
+                dataO.Add("code", 500);
+                return dataO;
+            }
+        }
+    }
+}

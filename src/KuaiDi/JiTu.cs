@@ -1,0 +1,131 @@
+using Newtonsoft.Json.Linq;
+using SolvaRen.API;
+using SolvaRen.Util;
+using System;
+using System.Collections.Generic;
+using System.Data.SQLite;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Runtime.ConstrainedExecution;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows;
+
+namespace SolvaRen.KuaiDi
+{
+    class JiTu
+    {
+        public static int onceCount = 30;
+
+        public static string onceQuery(List<string> orderList)
+        {
+            string appKey = "YOUR_API_ACCOUNT";
+            string appToken = "YOUR_APP_TOKEN";
+            string apiURL = "https://openapi.jtexpress.com.cn/webopenplatformapi/api/logistics/trace";
+            string sendStr = "{\"billCodes\":\"";
+            foreach (var item in orderList)
+            {
+                sendStr += item;
+                int index = orderList.IndexOf(item);
+                if (index != orderList.Count - 1)
+                {
+                    sendStr += ",";
+                }
+            }
+            sendStr += "\"}";
+            string jsonStr = "bizContent=" + sendStr;
+            string digestStr = sendStr + appToken;
+            MD5 mD5 = MD5.Create();
+            byte[] array = mD5.ComputeHash(Encoding.UTF8.GetBytes(digestStr));
+            digestStr = Convert.ToBase64String(array);
+
+            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(apiURL);
+            httpWebRequest.Method = "POST";
+            httpWebRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
+            httpWebRequest.Headers.Add("apiAccount", appKey);
+            httpWebRequest.Headers.Add("timestamp", Tool.GetTimeStamp(false));
+            httpWebRequest.Headers.Add("digest", digestStr);
+
+            byte[] dataBytes = Encoding.UTF8.GetBytes(jsonStr);
+            httpWebRequest.ContentLength = dataBytes.Length;
+            Stream requestStream = httpWebRequest.GetRequestStream();
+            requestStream.Write(dataBytes, 0, dataBytes.Length);
+
+            requestStream.Close();
+
+            HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+            StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
+            string res = streamReader.ReadToEnd();
+
+            return res;
+        }
+
+        public static void onceSqlAdd(JObject jsonData, string taskId)
+        {
+            List<string> strs = new List<string>();
+
+            foreach (JObject jo in jsonData["data"].ToArray())
+            {
+                var jo2 = jo["details"] as JArray;
+
+                //判断有没有轨迹记录
+                if (jo2.Count < 1)
+                {
+                    //没有轨迹记录
+                    strs.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + Tool.resetInfoStr(jo["billCode"].ToString().Trim()) + "';");
+                }
+                else
+                {
+                    //存在轨迹记录
+                    string info = "";
+                    string type = "";
+                    if (jo2[0]["scanType"].ToString().IndexOf("签收") != -1 || jo2[0]["scanType"].ToString().IndexOf("出库扫描") != -1)
+                    {
+                        type = "已签收";
+                    }
+                    else if (jo2[0]["scanType"].ToString().IndexOf("代收") != -1)
+                    {
+                        type = "代收";
+                    }
+                    else
+                    {
+                        type = "运输中";
+                    }
+                    foreach (JObject j in jo2)
+                    {
+                        info = info + j["scanTime"].ToString() + " | " + j["desc"] + "\n\n";
+                    }
+                    if (info.IndexOf("退回") != -1)
+                    {
+                        type = "异常件";
+                    }
+                    DateTime dt0 = Convert.ToDateTime(jo2[jo2.Count - 1]["scanTime"]);
+                    DateTime dt1 = Convert.ToDateTime(jo2[0]["scanTime"]);
+                    string com = Tool.time2hour((dt1 - dt0).TotalHours.ToString());
+                    string sendTOW = Tool.time2hour((DateTime.Now - dt0).TotalHours.ToString());
+                    string newTOW = Tool.time2hour((DateTime.Now - dt1).TotalHours.ToString());
+                    strs.Add(string.Format(@"UPDATE 'task_item_{0}' SET info_count = {1}, query_time = '{2}',
+                            info='{3}',
+                            type='{4}',
+                            send_time='{5}',
+                            new_time='{6}',
+                            time_com='{7}',
+                            state='1',
+                            now_province = '{8}',
+                            now_city= '{9}',
+                            send_time_to_now='{10}',
+                            new_time_to_now='{11}'
+                            WHERE order_number = '{12}';",
+                        taskId, jo2.Count, DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), Tool.resetInfoStr(info),
+                                Tool.resetInfoStr(type), Tool.resetInfoStr(jo2[jo2.Count - 1]["scanTime"]), Tool.resetInfoStr(jo2[0]["scanTime"]), Tool.resetInfoStr(com)
+                                , Tool.resetInfoStr(jo2[0]["scanNetworkProvince"]), Tool.resetInfoStr(jo2[0]["scanNetworkCity"]), Tool.resetInfoStr(sendTOW), Tool.resetInfoStr(newTOW),
+                                Tool.resetInfoStr(jo["billCode"].ToString().Trim())));
+                }
+            }
+            //对数据进行插入
+            SQLite.ExecuteSqlTran(strs);
+        }
+
+    }
+}
