@@ -20,7 +20,7 @@ namespace SolvaRen.KuaiDi
         public static string onceQuery(List<string> orderList,string phoneStr)
         {
             string appKey = "YOUR_APP_KEY";
-            string apiURL = "https://fns-edi.sit.sf-express.com:8020/v1/trace/query";
+            string apiURL = Tool.getConfig("FENGWANG_API_URL");
 
             string timestamp = Tool.GetTimeStamp(false);
             JObject jsonData = new JObject();
@@ -42,7 +42,7 @@ namespace SolvaRen.KuaiDi
 
 
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(apiURL);
-            WebProxy proxyObject = new WebProxy("203.0.113.10", 12808);
+            WebProxy proxyObject = new WebProxy(Tool.getConfig("PROXY_HOST"), int.Parse(Tool.getConfig("PROXY_PORT")));
             httpWebRequest.Proxy = proxyObject;
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/json;charset=UTF-8";
@@ -66,9 +66,54 @@ namespace SolvaRen.KuaiDi
             return res;
         }
 
+        /// <summary>
+        /// 返回的 data 中每个 mailNo 一项，routes 为轨迹（time、text、province、city），最新在前
+        /// </summary>
         public static void onceSqlAdd(JObject jsonData, string taskId)
         {
-
+            List<string> strs = new List<string>();
+            string now = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            foreach (JObject jo in jsonData["data"])
+            {
+                var routes = jo["routes"] as JArray;
+                string mailNo = Tool.resetInfoStr(jo["mailNo"].ToString().Trim());
+                if (routes == null || routes.Count < 1)
+                {
+                    strs.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + now + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + mailNo + "';");
+                    continue;
+                }
+                string info = "";
+                string type = "运输中";
+                string newText = routes[0]["text"].ToString();
+                if (newText.IndexOf("签收") != -1 || newText.IndexOf("出库扫描") != -1)
+                {
+                    type = "已签收";
+                }
+                else if (newText.IndexOf("代收") != -1)
+                {
+                    type = "代收";
+                }
+                foreach (JObject j in routes)
+                {
+                    info = info + j["time"].ToString() + " | " + j["text"] + "\n\n";
+                }
+                if (info.IndexOf("退回") != -1)
+                {
+                    type = "异常件";
+                }
+                DateTime dt0 = Convert.ToDateTime(routes[routes.Count - 1]["time"]);
+                DateTime dt1 = Convert.ToDateTime(routes[0]["time"]);
+                strs.Add(string.Format(@"UPDATE 'task_item_{0}' SET info_count = {1}, query_time = '{2}', info='{3}', type='{4}',
+                            send_time='{5}', new_time='{6}', time_com='{7}', state='1', now_province = '{8}', now_city= '{9}',
+                            send_time_to_now='{10}', new_time_to_now='{11}' WHERE order_number = '{12}';",
+                    taskId, routes.Count, now, Tool.resetInfoStr(info), type,
+                    Tool.resetInfoStr(routes[routes.Count - 1]["time"]), Tool.resetInfoStr(routes[0]["time"]),
+                    Tool.time2hour((dt1 - dt0).TotalHours.ToString()),
+                    Tool.resetInfoStr(routes[0]["province"]), Tool.resetInfoStr(routes[0]["city"]),
+                    Tool.time2hour((DateTime.Now - dt0).TotalHours.ToString()), Tool.time2hour((DateTime.Now - dt1).TotalHours.ToString()),
+                    mailNo));
+            }
+            SQLite.ExecuteSqlTran(strs);
         }
 
     }

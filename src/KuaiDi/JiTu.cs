@@ -22,7 +22,7 @@ namespace SolvaRen.KuaiDi
         {
             string appKey = "YOUR_API_ACCOUNT";
             string appToken = "YOUR_APP_TOKEN";
-            string apiURL = "https://openapi.jtexpress.com.cn/webopenplatformapi/api/logistics/trace";
+            string apiURL = Tool.getConfig("JITU_API_URL");
             string sendStr = "{\"billCodes\":\"";
             foreach (var item in orderList)
             {

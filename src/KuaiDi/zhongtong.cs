@@ -18,7 +18,7 @@ namespace SolvaRen.KuaiDi
         {
             string partner_id = "YOUR_PARTNER_ID";            // 这里替换为贵司的partner_id
             string key = "YOUR_COMPANY_KEY";    // 这里替换为贵司的key
-            string apiUrl = "http://japi.zto.cn/traceInterfaceNewTraces";
+            string apiUrl = Tool.getConfig("ZTO_API_URL");
             string oo = "";
             foreach (String o in orderList)
             {
@@ -38,7 +38,7 @@ namespace SolvaRen.KuaiDi
             byte[] postBytes = Encoding.UTF8.GetBytes(param);
 
             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
-            WebProxy proxy_set = new WebProxy("203.0.113.10", 12808);
+            WebProxy proxy_set = new WebProxy(Tool.getConfig("PROXY_HOST"), int.Parse(Tool.getConfig("PROXY_PORT")));
             httpRequest.Proxy = proxy_set;
             httpRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
             httpRequest.Method = "POST";

@@ -103,7 +103,7 @@ namespace SolvaRen.PageView
                     try
                     {
                         Dictionary<string, string> dic = new Dictionary<string, string>();
-                        string postUrl = "http://yun.zhuzhufanli.com/mini/welcome/?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
+                        string postUrl = Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
                         string result1 = HttpUtil.Post(postUrl, dic, Common.coocik);
                     }
                     catch (Exception)

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using SolvaRen.Util;
 using Newtonsoft.Json.Linq;
-using ABuyCrawler;
 using System.Net.Http;
 using System.Web;
 using System.Net.NetworkInformation;
