@@ -1,0 +1,81 @@
+// Stand-in: the couriers' open tracking APIs and the welcome call. Each courier answers for the
+// bill codes it is asked, in its own reply shape, from one trace store that a test fills (Add) or
+// a JSON file loads (Load): { "BILL": { "company": "...", "phone": "...", "traces": [ { "time",
+// "text", "province", "city", "scanType" }, ... newest first ] } }.
+using Newtonsoft.Json.Linq;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Web;
+
+namespace SolvaRen.Stubs
+{
+    public class CourierStub
+    {
+        private readonly Dictionary<string, JObject> parcels = new Dictionary<string, JObject>();
+
+        public void Load(string json)
+        {
+            foreach (var item in JObject.Parse(json))
+            {
+                lock (parcels) parcels[item.Key] = (JObject)item.Value;
+            }
+        }
+
+        /// <summary>Stores a parcel; traces are (time, text, province, city, scanType), newest first.</summary>
+        public void Add(string bill, string company, string phone, params string[][] traces)
+        {
+            var arr = new JArray(traces.Select(t => new JObject { ["time"] = t[0], ["text"] = t[1], ["province"] = t[2], ["city"] = t[3], ["scanType"] = t.Length > 4 ? t[4] : t[1] }));
+            lock (parcels) parcels[bill] = new JObject { ["company"] = company, ["phone"] = phone, ["traces"] = arr };
+        }
+
+        private JArray Traces(string bill)
+        {
+            lock (parcels) return parcels.ContainsKey(bill) ? (JArray)parcels[bill]["traces"] : new JArray();
+        }
+
+        public string Handle(string path, string body, NameValueCollection query)
+        {
+            switch (path)
+            {
+                case "/zto":
+                    // form: data=['A','B']&data_digest=...; traces oldest first
+                    var form = HttpUtility.ParseQueryString(body.Replace("+", "%2B"));
+                    var zto = new JArray();
+                    foreach (string bill in JArray.Parse(form["data"]).Select(b => (string)b))
+                    {
+                        zto.Add(new JObject { ["billCode"] = bill, ["traces"] = new JArray(Traces(bill).Reverse().Select(t => new JObject {
+                            ["scanDate"] = t["time"], ["desc"] = t["text"], ["scanType"] = t["scanType"], ["scanProv"] = t["province"], ["scanCity"] = t["city"] })) });
+                    }
+                    return new JObject { ["status"] = true, ["message"] = "", ["data"] = zto }.ToString();
+                case "/jitu":
+                    // body: bizContent={"billCodes":"A,B"}; details newest first
+                    var biz = JObject.Parse(body.Substring(body.IndexOf('=') + 1));
+                    var jitu = new JArray();
+                    foreach (string bill in ((string)biz["billCodes"]).Split(','))
+                    {
+                        jitu.Add(new JObject { ["billCode"] = bill, ["details"] = new JArray(Traces(bill).Select(t => new JObject {
+                            ["scanTime"] = t["time"], ["desc"] = t["text"], ["scanType"] = t["scanType"], ["scanNetworkProvince"] = t["province"], ["scanNetworkCity"] = t["city"] })) });
+                    }
+                    return new JObject { ["code"] = 1, ["msg"] = "success", ["data"] = jitu }.ToString();
+                case "/fengwang":
+                    // body: {"mailInfoList":[{"mailNo","phoneLastNumber"}]}; routes newest first, only for the receiver's phone digits
+                    var fengwang = new JArray();
+                    foreach (JObject mail in JObject.Parse(body)["mailInfoList"])
+                    {
+                        string bill = (string)mail["mailNo"];
+                        string phone;
+                        lock (parcels) phone = parcels.ContainsKey(bill) ? (string)parcels[bill]["phone"] ?? "" : "";
+                        string last = (string)mail["phoneLastNumber"] ?? "";
+                        bool phoneFits = last.Length >= 4 && phone.EndsWith(last);
+                        fengwang.Add(new JObject { ["mailNo"] = bill, ["routes"] = phoneFits ? new JArray(Traces(bill).Select(t => new JObject {
+                            ["time"] = t["time"], ["text"] = t["text"], ["province"] = t["province"], ["city"] = t["city"] })) : new JArray() });
+                    }
+                    return new JObject { ["success"] = true, ["data"] = fengwang }.ToString();
+                case "/mini/welcome/":
+                    return new JObject { ["success"] = query["appid"] != null && query["outerid"] != null }.ToString();
+            }
+            return new JObject { ["success"] = false, ["message"] = "not found: " + path }.ToString();
+        }
+    }
+}

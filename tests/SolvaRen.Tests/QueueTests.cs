@@ -1,0 +1,111 @@
+using SolvaRen.Controller;
+using SolvaRen.Util;
+using System.Data;
+using Xunit;
+
+namespace SolvaRen.Tests
+{
+    public class QueueTests
+    {
+        private static DataRow Row(long taskId, string order)
+        {
+            return SQLite.GetDataTable("SELECT * FROM task_item_" + taskId + " WHERE order_number = @p0;", order).Rows[0];
+        }
+
+        private static DataRow LastTask()
+        {
+            return SQLite.GetDataTable("SELECT * FROM task ORDER BY id DESC LIMIT 1;").Rows[0];
+        }
+
+        [Fact]
+        public void ZhongTongTaskRunsToTypedRows()
+        {
+            Env.SignIn(10);
+            Env.Server.Couriers.Add("ZT100", "中通", "", new[] { "2026-12-03 10:00:00", "快件已签收，签收人：本人", "广东省", "深圳市" },
+                new[] { "2026-12-01 08:00:00", "快件已揽收", "浙江省", "杭州市" });
+            Env.Server.Couriers.Add("ZT101", "中通", "", new[] { "2026-12-02 09:00:00", "快件已退回寄件人", "浙江省", "杭州市" },
+                new[] { "2026-12-01 09:00:00", "快件已揽收", "浙江省", "杭州市" });
+            Assert.True((bool)QueryQueue.createTask("zto", "中通", "ZT100\r\nZT101\r\nZT999\r\n", "", "")["success"]);
+            QueryQueue.runQueue();
+
+            DataRow task = LastTask();
+            long id = (long)task["id"];
+            Assert.Equal("100%", task["rate"]);
+            Assert.NotEqual(QueryQueue.WAITING, task["complete_time"]);
+            DataRow signed = Row(id, "ZT100");
+            Assert.Equal("已签收", signed["type"]);
+            Assert.Equal(2L, signed["info_count"]);
+            Assert.Equal("2026-12-01 08:00:00", signed["send_time"]);
+            Assert.Equal("50小时", signed["time_com"]);
+            Assert.Equal("广东省", signed["now_province"]);
+            Assert.StartsWith("2026-12-03 10:00:00 | 快件已签收", signed["info"].ToString());
+            Assert.Equal("异常件", Row(id, "ZT101")["type"]);
+            Assert.Equal("无物流", Row(id, "ZT999")["type"]);
+            Assert.Equal("中通", Row(id, "ZT999")["company"]);
+        }
+
+        [Fact]
+        public void JiTuTaskRunsToTypedRows()
+        {
+            Env.SignIn(10);
+            Env.Server.Couriers.Add("JT200", "极兔", "", new[] { "2026-12-04 12:00:00", "快件已放入驿站代收点", "江苏省", "南京市", "代收" },
+                new[] { "2026-12-02 12:00:00", "快件已揽收", "上海市", "上海市", "揽收" });
+            Env.Server.Couriers.Add("JT201", "极兔", "", new[] { "2026-12-03 12:00:00", "快件到达南京转运中心", "江苏省", "南京市", "到件" });
+            QueryQueue.createTask("jitu", "极兔", "JT200\nJT201\n", "", "");
+            QueryQueue.runQueue();
+
+            long id = (long)LastTask()["id"];
+            Assert.Equal("代收", Row(id, "JT200")["type"]);
+            Assert.Equal("南京市", Row(id, "JT200")["now_city"]);
+            Assert.Equal("48小时", Row(id, "JT200")["time_com"]);
+            Assert.Equal("运输中", Row(id, "JT201")["type"]);
+        }
+
+        [Fact]
+        public void FengWangTaskSendsThePhoneDigitsAndRunsToTypedRows()
+        {
+            Env.SignIn(10);
+            Env.Server.Couriers.Add("FW300", "丰网", "13800001234", new[] { "2026-12-05 18:00:00", "已签收，感谢使用", "四川省", "成都市" },
+                new[] { "2026-12-05 08:00:00", "顺丰速运已收取快件", "重庆市", "重庆市" });
+            QueryQueue.createTask("fengwang", "丰网", "FW300\n", "1234", "");
+            QueryQueue.runQueue();
+
+            DataRow row = Row((long)LastTask()["id"], "FW300");
+            Assert.Equal("已签收", row["type"]);
+            Assert.Equal(2L, row["info_count"]);
+            Assert.Equal("成都市", row["now_city"]);
+            Assert.Equal("10小时", row["time_com"]);
+            Assert.Equal("2026-12-05 18:00:00", row["new_time"]);
+        }
+
+        [Fact]
+        public void FailedBatchStaysUnqueriedAndItsTaskQueued()
+        {
+            Env.SignIn(10);
+            Env.Server.Couriers.Add("JT400", "极兔", "", new[] { "2026-12-03 12:00:00", "快件到达转运中心", "江苏省", "南京市" });
+            QueryQueue.createTask("jitu", "极兔", "JT400\n", "", "");
+            Tool.saveConfig("JITU_API_URL", Env.Server.Url + "/closed");
+            QueryQueue.runQueue();
+
+            DataRow task = LastTask();
+            Assert.Equal(QueryQueue.WAITING, task["complete_time"]);
+            Assert.Equal("0%", task["rate"]);
+            Assert.Equal("0", Row((long)task["id"], "JT400")["state"]);
+
+            Tool.saveConfig("JITU_API_URL", Env.Server.Url + "/jitu");
+            QueryQueue.runQueue();
+            Assert.Equal("运输中", Row((long)task["id"], "JT400")["type"]);
+            Assert.NotEqual(QueryQueue.WAITING, LastTask()["complete_time"]);
+        }
+
+        [Fact]
+        public void TaskIsRefusedWithoutPaidCountAndNothingIsWritten()
+        {
+            Env.SignIn(0);
+            var json = QueryQueue.createTask("zto", "中通", "ZT100\n", "", "");
+            Assert.False((bool)json["success"]);
+            Assert.Contains("次数不足", json["message"].ToString());
+            Assert.Equal("0", SQLite.GetSingle("SELECT count(*) FROM task;").ToString());
+        }
+    }
+}
