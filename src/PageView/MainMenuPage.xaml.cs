@@ -1,12 +1,148 @@
+using SolvaRen.API;
+using SolvaRen.Controller;
+using SolvaRen.Util;
+using SolvaRen.Win;
+using System;
+using System.Data;
+using System.Threading;
+using System.Windows;
 using System.Windows.Controls;
 
 namespace SolvaRen.PageView
 {
+    /// <summary>
+    /// MainMenuPage.xaml 的交互逻辑：账号信息、新建查询、任务列表
+    /// </summary>
     public partial class MainMenuPage : Page
     {
+        private MainWindow parentWindows;
+
         public MainMenuPage(MainWindow parentWindows)
         {
             InitializeComponent();
+            this.parentWindows = parentWindows;
+            showAccount();
+            loadTasks();
+            //查询进行中时刷新任务进度
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    Thread.Sleep(2000);
+                    if (Common.needUpdateRate)
+                    {
+                        Dispatcher.Invoke(new Action(loadTasks));
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            startQueue();
+        }
+
+        private void showAccount()
+        {
+            accountLabel.Content = string.Format("账号：{0}    剩余查询次数：{1}", Common.userPhone, APIUtil.userInfo?["query_count"]);
+        }
+
+        public void loadTasks()
+        {
+            int index = taskGrid.SelectedIndex;
+            taskGrid.ItemsSource = SQLite.GetDataTable("SELECT * FROM task ORDER BY id DESC;").DefaultView;
+            taskGrid.SelectedIndex = index;
+        }
+
+        /// <summary>
+        /// 在后台线程运行查询队列，结束后刷新列表
+        /// </summary>
+        private void startQueue()
+        {
+            new Thread(() =>
+            {
+                QueryQueue.runQueue();
+                Dispatcher.Invoke(new Action(loadTasks));
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// 任务排队后：刷新剩余次数与列表，启动队列
+        /// </summary>
+        private void queued()
+        {
+            APIUtil.getUserInfo();
+            showAccount();
+            loadTasks();
+            startQueue();
+        }
+
+        private void queryButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (QueryQueue.orderList(orderText.Text).Count < 1)
+            {
+                MessageBox.Show("请输入需要查询的快递单号", "提示");
+                return;
+            }
+            ComboBoxItem item = (ComboBoxItem)companyBox.SelectedItem;
+            var json = QueryQueue.createTask(item.Tag.ToString(), item.Content.ToString(), orderText.Text, phoneText.Text.Trim(), "");
+            if (!(bool)json["success"])
+            {
+                MessageBox.Show(json["message"].ToString(), "提示");
+                return;
+            }
+            orderText.Text = "";
+            queued();
+        }
+
+        /// <summary>
+        /// 选中的任务；尚未开始查询的任务没有单号表，不能打开
+        /// </summary>
+        private DataRow selectedTask()
+        {
+            DataRowView rowView = taskGrid.SelectedItem as DataRowView;
+            if (rowView == null)
+            {
+                MessageBox.Show("请选择任务", "提示");
+                return null;
+            }
+            if (SQLite.GetSingle("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = @p0;", "task_item_" + rowView.Row["id"]).ToString() == "0")
+            {
+                MessageBox.Show("该任务尚未开始查询，请稍候", "提示");
+                return null;
+            }
+            return rowView.Row;
+        }
+
+        private void openButton_Click(object sender, RoutedEventArgs e)
+        {
+            DataRow row = selectedTask();
+            if (row == null) return;
+            DataTable order = row.Table.Clone();
+            order.ImportRow(row);
+            new OrderInfo(order).Show();
+        }
+
+        private void chongChaButton_Click(object sender, RoutedEventArgs e)
+        {
+            DataRow row = selectedTask();
+            if (row == null) return;
+            ChongChaSelect select = new ChongChaSelect(row["id"].ToString());
+            select.ShowDialog();
+            if (!select.isOK) return;
+            var json = QueryQueue.requeueTask(row["id"].ToString(), select.selectIndex);
+            if (!(bool)json["success"])
+            {
+                MessageBox.Show(json["message"].ToString(), "提示");
+                return;
+            }
+            queued();
+        }
+
+        private void starButton_Click(object sender, RoutedEventArgs e)
+        {
+            StarInfo starInfo = new StarInfo(SQLite.GetDataTable("SELECT * FROM task_star;"));
+            starInfo.ShowDialog();
+            if (starInfo.needUpdate)
+            {
+                queued();
+            }
         }
     }
 }

@@ -107,5 +107,51 @@ namespace SolvaRen.Tests
             Assert.Contains("次数不足", json["message"].ToString());
             Assert.Equal("0", SQLite.GetSingle("SELECT count(*) FROM task;").ToString());
         }
+
+        [Fact]
+        public void RequeueOfOneCategoryQueuesJustThoseRows()
+        {
+            string phone = Env.SignIn(3);
+            Env.Server.Couriers.Add("JT600", "极兔", "", new[] { "2026-12-04 12:00:00", "快件已签收", "江苏省", "南京市", "签收" });
+            Env.Server.Couriers.Add("JT601", "极兔", "", new[] { "2026-12-04 12:00:00", "快件到达转运中心", "江苏省", "南京市" });
+            QueryQueue.createTask("jitu", "极兔", "JT600\nJT601\nJT602\n", "", "");
+            QueryQueue.runQueue();
+            long id = (long)LastTask()["id"];
+
+            Assert.False((bool)QueryQueue.requeueTask(id.ToString(), 5)["success"]);
+            Assert.NotEqual(QueryQueue.WAITING, LastTask()["complete_time"]);
+            Env.Server.Service.GiveCount(phone, 1);
+            Assert.True((bool)QueryQueue.requeueTask(id.ToString(), 5)["success"]);
+            Assert.Equal(QueryQueue.WAITING, LastTask()["complete_time"]);
+            Assert.Equal(new[] { "1", "0", "1" }, new[] { Row(id, "JT600")["state"], Row(id, "JT601")["state"], Row(id, "JT602")["state"] });
+
+            Env.Server.Couriers.Add("JT601", "极兔", "", new[] { "2026-12-05 12:00:00", "快件已放入代收点", "江苏省", "南京市", "代收" });
+            QueryQueue.runQueue();
+            Assert.Equal("代收", Row(id, "JT601")["type"]);
+            Assert.NotEqual(QueryQueue.WAITING, LastTask()["complete_time"]);
+        }
+
+        [Fact]
+        public void FinishedFavouritesUpdateRefreshesTheStarredRows()
+        {
+            Env.SignIn(10);
+            Env.Server.Couriers.Add("JT700", "极兔", "", new[] { "2026-12-03 12:00:00", "快件到达转运中心", "江苏省", "南京市" });
+            QueryQueue.createTask("jitu", "极兔", "JT700\n", "", "");
+            QueryQueue.runQueue();
+            long first = (long)LastTask()["id"];
+            SQLite.ExecuteSql("INSERT INTO task_star (task_id, order_number, company, info, type, remark) SELECT task_id, order_number, company, info, type, '留意' FROM task_item_" + first + ";");
+
+            Env.Server.Couriers.Add("JT700", "极兔", "", new[] { "2026-12-05 12:00:00", "快件已签收", "江苏省", "苏州市", "签收" },
+                new[] { "2026-12-03 12:00:00", "快件到达转运中心", "江苏省", "南京市" });
+            QueryQueue.createTask("jitu", "极兔", "JT700\n", "", "收藏物流更新");
+            QueryQueue.runQueue();
+
+            DataRow star = SQLite.GetDataTable("SELECT * FROM task_star;").Rows[0];
+            Assert.Equal("已签收", star["type"]);
+            Assert.Equal("苏州市", star["now_city"]);
+            Assert.Equal(2L, star["info_count"]);
+            Assert.Equal("留意", star["remark"]);
+            Assert.Equal(first, star["task_id"]);
+        }
     }
 }
