@@ -76,21 +76,24 @@ namespace SolvaRen.Controller
         }
 
         /// <summary>
-        /// 依次运行排队中的任务；同一时间只运行一个队列
+        /// 依次运行排队中的任务；同一时间只运行一个队列。智能识别任务需要 baiduToken，没有时继续排队
         /// </summary>
-        public static void runQueue()
+        public static void runQueue(string baiduToken = "")
         {
             lock (runLock)
             {
                 DataTable tasks = SQLite.GetDataTable("SELECT * FROM task WHERE complete_time = @p0 ORDER BY id ASC;", WAITING);
                 foreach (DataRow task in tasks.Rows)
                 {
-                    runTask(task);
+                    if (task["company_code"].ToString() != "auto" || baiduToken != "")
+                    {
+                        runTask(task, baiduToken);
+                    }
                 }
             }
         }
 
-        private static void runTask(DataRow task)
+        private static void runTask(DataRow task, string baiduToken)
         {
             long id = Convert.ToInt64(task["id"]);
             string table = "task_item_" + id;
@@ -109,7 +112,7 @@ namespace SolvaRen.Controller
                 SQLite.ExecuteSqlTran(sqlList);
             }
             string code = task["company_code"].ToString();
-            int onceCount = code == "zto" ? ZhongTong.onceCount : code == "jitu" ? JiTu.onceCount : FengWang.onceCount;
+            int onceCount = code == "zto" ? ZhongTong.onceCount : code == "jitu" ? JiTu.onceCount : code == "auto" ? BaiDu.onceCount : FengWang.onceCount;
             DataTable todo = SQLite.GetDataTable("SELECT order_number FROM " + table + " WHERE state = '0' ORDER BY id ASC;");
             for (int i = 0; i < todo.Rows.Count; i += onceCount)
             {
@@ -120,7 +123,7 @@ namespace SolvaRen.Controller
                 }
                 try
                 {
-                    queryBatch(code, batch, id.ToString(), task["phone_text"].ToString());
+                    queryBatch(code, batch, id.ToString(), task["phone_text"].ToString(), baiduToken);
                 }
                 catch (Exception ex)
                 {
@@ -145,7 +148,7 @@ namespace SolvaRen.Controller
             }
         }
 
-        private static void queryBatch(string code, List<string> batch, string taskId, string phone)
+        private static void queryBatch(string code, List<string> batch, string taskId, string phone, string baiduToken)
         {
             switch (code)
             {
@@ -157,6 +160,9 @@ namespace SolvaRen.Controller
                     break;
                 case "fengwang":
                     FengWang.onceSqlAdd(JObject.Parse(FengWang.onceQuery(batch, phone)), taskId);
+                    break;
+                case "auto":
+                    BaiDu.onceSqlAdd(JObject.Parse(BaiDu.onceQuery(batch, baiduToken)), taskId);
                     break;
                 default:
                     throw new NotSupportedException("未支持的快递：" + code);

@@ -71,49 +71,53 @@ namespace SolvaRen.KuaiDi
         /// </summary>
         public static void onceSqlAdd(JObject jsonData, string taskId)
         {
-            List<string> strs = new List<string>();
-            string now = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            var strs = new List<KeyValuePair<string, object[]>>();
             foreach (JObject jo in jsonData["data"])
             {
-                var routes = jo["routes"] as JArray;
-                string mailNo = Tool.resetInfoStr(jo["mailNo"].ToString().Trim());
-                if (routes == null || routes.Count < 1)
-                {
-                    strs.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + now + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + mailNo + "';");
-                    continue;
-                }
-                string info = "";
-                string type = "运输中";
-                string newText = routes[0]["text"].ToString();
-                if (newText.IndexOf("签收") != -1 || newText.IndexOf("出库扫描") != -1)
-                {
-                    type = "已签收";
-                }
-                else if (newText.IndexOf("代收") != -1)
-                {
-                    type = "代收";
-                }
-                foreach (JObject j in routes)
-                {
-                    info = info + j["time"].ToString() + " | " + j["text"] + "\n\n";
-                }
-                if (info.IndexOf("退回") != -1)
-                {
-                    type = "异常件";
-                }
-                DateTime dt0 = Convert.ToDateTime(routes[routes.Count - 1]["time"]);
-                DateTime dt1 = Convert.ToDateTime(routes[0]["time"]);
-                strs.Add(string.Format(@"UPDATE 'task_item_{0}' SET info_count = {1}, query_time = '{2}', info='{3}', type='{4}',
-                            send_time='{5}', new_time='{6}', time_com='{7}', state='1', now_province = '{8}', now_city= '{9}',
-                            send_time_to_now='{10}', new_time_to_now='{11}' WHERE order_number = '{12}';",
-                    taskId, routes.Count, now, Tool.resetInfoStr(info), type,
-                    Tool.resetInfoStr(routes[routes.Count - 1]["time"]), Tool.resetInfoStr(routes[0]["time"]),
-                    Tool.time2hour((dt1 - dt0).TotalHours.ToString()),
-                    Tool.resetInfoStr(routes[0]["province"]), Tool.resetInfoStr(routes[0]["city"]),
-                    Tool.time2hour((DateTime.Now - dt0).TotalHours.ToString()), Tool.time2hour((DateTime.Now - dt1).TotalHours.ToString()),
-                    mailNo));
+                strs.Add(routeSql(taskId, jo["mailNo"].ToString().Trim(), jo["routes"] as JArray, "text"));
             }
             SQLite.ExecuteSqlTran(strs);
+        }
+
+        /// <summary>
+        /// 一个单号的更新语句：轨迹最新在前，textKey 为轨迹文字的字段名；类型判断与极兔相同
+        /// </summary>
+        public static KeyValuePair<string, object[]> routeSql(string taskId, string orderNumber, JArray routes, string textKey)
+        {
+            string table = "task_item_" + long.Parse(taskId);
+            string now = DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss");
+            if (routes == null || routes.Count < 1)
+            {
+                return new KeyValuePair<string, object[]>("UPDATE " + table + " SET info_count = 0, query_time = @p0, info = '无物流', state = '1', type = '无物流' WHERE order_number = @p1;",
+                    new object[] { now, orderNumber });
+            }
+            string info = "";
+            string type = "运输中";
+            string newText = routes[0][textKey].ToString();
+            if (newText.IndexOf("签收") != -1 || newText.IndexOf("出库扫描") != -1)
+            {
+                type = "已签收";
+            }
+            else if (newText.IndexOf("代收") != -1)
+            {
+                type = "代收";
+            }
+            foreach (JObject j in routes)
+            {
+                info = info + j["time"].ToString() + " | " + j[textKey] + "\n\n";
+            }
+            if (info.IndexOf("退回") != -1)
+            {
+                type = "异常件";
+            }
+            DateTime dt0 = Convert.ToDateTime(routes[routes.Count - 1]["time"]);
+            DateTime dt1 = Convert.ToDateTime(routes[0]["time"]);
+            return new KeyValuePair<string, object[]>("UPDATE " + table + @" SET info_count = @p0, query_time = @p1, info = @p2, type = @p3, send_time = @p4,
+                new_time = @p5, time_com = @p6, state = '1', now_province = @p7, now_city = @p8, send_time_to_now = @p9, new_time_to_now = @p10
+                WHERE order_number = @p11;",
+                new object[] { routes.Count, now, info, type, routes[routes.Count - 1]["time"].ToString(), routes[0]["time"].ToString(),
+                    Tool.time2hour((dt1 - dt0).TotalHours.ToString()), (string)routes[0]["province"] ?? "", (string)routes[0]["city"] ?? "",
+                    Tool.time2hour((DateTime.Now - dt0).TotalHours.ToString()), Tool.time2hour((DateTime.Now - dt1).TotalHours.ToString()), orderNumber });
         }
 
     }

@@ -35,7 +35,7 @@ namespace SolvaRen.PageView
                     }
                 }
             }) { IsBackground = true }.Start();
-            startQueue();
+            Dispatcher.BeginInvoke(new Action(startQueue));
         }
 
         private void showAccount()
@@ -51,13 +51,27 @@ namespace SolvaRen.PageView
         }
 
         /// <summary>
-        /// 在后台线程运行查询队列，结束后刷新列表
+        /// 在后台线程运行查询队列，结束后刷新列表。有智能识别任务排队时，先从网页取得查询凭证
         /// </summary>
         private void startQueue()
         {
+            string token = "";
+            if (SQLite.GetSingle("SELECT count(*) FROM task WHERE complete_time = @p0 AND company_code = 'auto';", QueryQueue.WAITING).ToString() != "0")
+            {
+                ApiWeb apiWeb = new ApiWeb(Tool.getConfig("BAIDU_TOKEN_URL"));
+                Thread tokenThread = new Thread(apiWeb.queryToken) { IsBackground = true };
+                tokenThread.Start();
+                apiWeb.ShowDialog();
+                token = apiWeb.baiduToken;
+                if (token.Equals(""))
+                {
+                    tokenThread.Abort();
+                    MessageBox.Show("未能获取智能识别的查询凭证，智能识别任务将继续排队", "提示");
+                }
+            }
             new Thread(() =>
             {
-                QueryQueue.runQueue();
+                QueryQueue.runQueue(token);
                 Dispatcher.Invoke(new Action(loadTasks));
             }) { IsBackground = true }.Start();
         }

@@ -41,6 +41,8 @@ namespace SolvaRen.Util
             { "JITU_API_URL", "https://openapi.jtexpress.com.cn/webopenplatformapi/api/logistics/trace" },
             { "FENGWANG_API_URL", "https://fns-edi.sit.sf-express.com:8020/v1/trace/query" },
             { "PROXY_HOST", "203.0.113.10" }, { "PROXY_PORT", "12808" },
+            { "BAIDU_TOKEN_URL", "https://www.baidu.com/s?wd=%E5%BF%AB%E9%80%92%E6%9F%A5%E8%AF%A2" },
+            { "BAIDU_API_URL", "https://express.baidu.com/express/api/express" },
         };
 
         /// <summary>

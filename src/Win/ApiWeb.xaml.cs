@@ -33,7 +33,7 @@ namespace SolvaRen.Win
                     // previous poll's HTML.
                     this.Dispatcher.Invoke(new Action(async () => {
                         var result = await this.webView.ExecuteScriptAsync("document.documentElement.outerHTML");
-                        htmlStr = result.ToString();
+                        htmlStr = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(result);
                     }));
                     var arr = System.Text.RegularExpressions.Regex.Split(htmlStr, "tokenV2=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (arr.Length > 1)

@@ -1,8 +1,10 @@
-// Stand-in: the couriers' open tracking APIs and the welcome call. Each courier answers for the
+// Stand-in: the couriers' open tracking APIs, the welcome call, and the page holding the express
+// token (tokenV2, new at each start) with the express API that recognises the courier. Each courier answers for the
 // bill codes it is asked, in its own reply shape, from one trace store that a test fills (Add) or
 // a JSON file loads (Load): { "BILL": { "company": "...", "phone": "...", "traces": [ { "time",
 // "text", "province", "city", "scanType" }, ... newest first ] } }.
 using Newtonsoft.Json.Linq;
+using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
@@ -13,6 +15,7 @@ namespace SolvaRen.Stubs
     public class CourierStub
     {
         private readonly Dictionary<string, JObject> parcels = new Dictionary<string, JObject>();
+        public readonly string BaiduToken = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
 
         public void Load(string json)
         {
@@ -72,6 +75,20 @@ namespace SolvaRen.Stubs
                             ["time"] = t["time"], ["text"] = t["text"], ["province"] = t["province"], ["city"] = t["city"] })) : new JArray() });
                     }
                     return new JObject { ["success"] = true, ["data"] = fengwang }.ToString();
+                case "/baidu/token":
+                    return "<html><body><a href=\"/baidu/express?tokenV2=" + BaiduToken + "\">快递查询</a></body></html>";
+                case "/baidu/express":
+                    // ?tokenV2=...&nu=A,B; context newest first, with the courier's name
+                    if (query["tokenV2"] != BaiduToken) return new JObject { ["status"] = "-1", ["msg"] = "tokenV2 无效" }.ToString();
+                    var express = new JArray();
+                    foreach (string bill in (query["nu"] ?? "").Split(','))
+                    {
+                        string company;
+                        lock (parcels) company = parcels.ContainsKey(bill) ? (string)parcels[bill]["company"] : "";
+                        express.Add(new JObject { ["nu"] = bill, ["company"] = company, ["context"] = new JArray(Traces(bill).Select(t => new JObject {
+                            ["time"] = t["time"], ["desc"] = t["text"], ["province"] = t["province"], ["city"] = t["city"] })) });
+                    }
+                    return new JObject { ["status"] = "0", ["msg"] = "", ["data"] = express }.ToString();
                 case "/mini/welcome/":
                     return new JObject { ["success"] = query["appid"] != null && query["outerid"] != null }.ToString();
             }

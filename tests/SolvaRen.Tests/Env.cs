@@ -47,6 +47,8 @@ namespace SolvaRen.Tests
             Tool.saveConfig("ZTO_API_URL", url + "/zto");
             Tool.saveConfig("JITU_API_URL", url + "/jitu");
             Tool.saveConfig("FENGWANG_API_URL", url + "/fengwang");
+            Tool.saveConfig("BAIDU_TOKEN_URL", url + "/baidu/token");
+            Tool.saveConfig("BAIDU_API_URL", url + "/baidu/express");
             Tool.saveConfig("PROXY_HOST", "127.0.0.1");
             Tool.saveConfig("PROXY_PORT", Server.Port.ToString());
             APIUtil.comUrl = Tool.getConfig("SERVICE_URL");

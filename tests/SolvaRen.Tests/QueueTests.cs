@@ -79,6 +79,29 @@ namespace SolvaRen.Tests
         }
 
         [Fact]
+        public void AutoTaskRunsWithTheStandInsTokenAndStaysUnqueriedWithAWrongOne()
+        {
+            Env.SignIn(10);
+            Env.Server.Couriers.Add("YT800", "圆通速递", "", new[] { "2026-12-05 09:00:00", "快件已被驿站代收", "湖北省", "武汉市" },
+                new[] { "2026-12-04 09:00:00", "快件已揽收", "广东省", "广州市" });
+            QueryQueue.createTask("auto", "智能识别", "YT800\nYT801\n", "", "");
+            QueryQueue.runQueue();
+            Assert.Equal(QueryQueue.WAITING, LastTask()["complete_time"]);
+            QueryQueue.runQueue("wrong" + Env.Server.Couriers.BaiduToken);
+            long id = (long)LastTask()["id"];
+            Assert.Equal("0", Row(id, "YT800")["state"]);
+            Assert.Equal(QueryQueue.WAITING, LastTask()["complete_time"]);
+
+            QueryQueue.runQueue(Env.Server.Couriers.BaiduToken);
+            DataRow row = Row(id, "YT800");
+            Assert.Equal("圆通速递", row["company"]);
+            Assert.Equal("代收", row["type"]);
+            Assert.Equal("24小时", row["time_com"]);
+            Assert.Equal("无物流", Row(id, "YT801")["type"]);
+            Assert.NotEqual(QueryQueue.WAITING, LastTask()["complete_time"]);
+        }
+
+        [Fact]
         public void FailedBatchStaysUnqueriedAndItsTaskQueued()
         {
             Env.SignIn(10);
