@@ -1,3 +1,4 @@
+using Newtonsoft.Json.Linq;
 using SolvaRen.API;
 using SolvaRen.Controller;
 using SolvaRen.Util;
@@ -16,6 +17,7 @@ namespace SolvaRen.PageView
     public partial class MainMenuPage : Page
     {
         private MainWindow parentWindows;
+        private JArray vipMenu = new JArray();
 
         public MainMenuPage(MainWindow parentWindows)
         {
@@ -23,6 +25,7 @@ namespace SolvaRen.PageView
             this.parentWindows = parentWindows;
             showAccount();
             loadTasks();
+            loadVipMenu();
             //查询进行中时刷新任务进度
             new Thread(() =>
             {
@@ -156,6 +159,56 @@ namespace SolvaRen.PageView
             if (starInfo.needUpdate)
             {
                 queued();
+            }
+        }
+
+        private void loadVipMenu()
+        {
+            var json = APIUtil.getVipMenu();
+            if (!(bool)json["success"]) return;
+            vipMenu = (JArray)json["data"];
+            foreach (JObject plan in vipMenu)
+            {
+                vipBox.Items.Add(plan["price"].ToString().Equals("") ? plan["name"].ToString() : string.Format("{0}  ￥{1}", plan["name"], plan["price"]));
+            }
+            vipBox.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// 开通会员：没有固定价格的套餐由用户输入金额，扫码支付后查询订单
+        /// </summary>
+        private void vipButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (vipBox.SelectedIndex < 0)
+            {
+                MessageBox.Show("请选择会员套餐", "提示");
+                return;
+            }
+            JObject plan = (JObject)vipMenu[vipBox.SelectedIndex];
+            string price = plan["price"].ToString();
+            if (price.Equals(""))
+            {
+                PriceInput priceInput = new PriceInput();
+                priceInput.ShowDialog();
+                if (!priceInput.isOK) return;
+                price = priceInput.number.ToString();
+            }
+            ComboBoxItem payType = (ComboBoxItem)payTypeBox.SelectedItem;
+            var json = APIUtil.vipPay(payType.Tag.ToString(), plan["id"].ToString(), price);
+            if (!(bool)json["success"])
+            {
+                MessageBox.Show(json["message"].ToString(), "提示");
+                return;
+            }
+            PayQCode payQCode = new PayQCode(json["data"]["code"].ToString(), payType.Content.ToString());
+            payQCode.ShowDialog();
+            if (!payQCode.isOK) return;
+            var order = APIUtil.getVipOrder();
+            MessageBox.Show(order["message"].ToString(), "提示");
+            if ((bool)order["success"])
+            {
+                APIUtil.getUserInfo();
+                showAccount();
             }
         }
     }

@@ -72,5 +72,21 @@ namespace SolvaRen.Tests
             APIUtil.userInfo = (JObject)info["data"];
             Assert.True(Tool.isUseCuoFen());
         }
+
+        [Fact]
+        public void VipOrderStaysUnpaidUntilTheTestsOwnCallPaysIt()
+        {
+            Env.SignIn(0);
+            JObject plan = (JObject)APIUtil.getVipMenu()["data"][0];
+            JObject pay = APIUtil.vipPay("alipay", plan["id"].ToString(), plan["price"].ToString());
+            Assert.True((bool)pay["success"]);
+            Assert.Contains(pay["data"]["order_id"].ToString(), pay["data"]["code"].ToString());
+            Assert.False((bool)APIUtil.getVipOrder()["success"]);
+            Assert.False((bool)APIUtil.pushSearchOrderLog(1, "中通", "ZT1\n")["success"]);
+
+            Env.Server.Service.MarkPaid(pay["data"]["order_id"].ToString());
+            Assert.True((bool)APIUtil.getVipOrder()["success"]);
+            Assert.True((bool)APIUtil.pushSearchOrderLog((int)plan["count"], "中通", "ZT1\n")["success"]);
+        }
     }
 }
