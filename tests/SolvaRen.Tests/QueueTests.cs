@@ -20,12 +20,14 @@ namespace SolvaRen.Tests
         [Fact]
         public void ZhongTongTaskRunsToTypedRows()
         {
-            Env.SignIn(10);
+            Env.SignIn(13);
             Env.Server.Couriers.Add("ZT100", "中通", "", new[] { "2026-12-03 10:00:00", "快件已签收，签收人：本人", "广东省", "深圳市" },
                 new[] { "2026-12-01 08:00:00", "快件已揽收", "浙江省", "杭州市" });
             Env.Server.Couriers.Add("ZT101", "中通", "", new[] { "2026-12-02 09:00:00", "快件已退回寄件人", "浙江省", "杭州市" },
                 new[] { "2026-12-01 09:00:00", "快件已揽收", "浙江省", "杭州市" });
-            Assert.True((bool)QueryQueue.createTask("zto", "中通", "ZT100\r\nZT101\r\nZT999\r\n", "", "")["success"]);
+            string more = "";
+            for (int i = 0; i < 10; i++) more += "ZT90" + i + "\n";
+            Assert.True((bool)QueryQueue.createTask("zto", "中通", "ZT100\r\nZT101\r\nZT999\r\n" + more, "", "")["success"]);
             QueryQueue.runQueue();
 
             DataRow task = LastTask();
@@ -42,6 +44,7 @@ namespace SolvaRen.Tests
             Assert.Equal("异常件", Row(id, "ZT101")["type"]);
             Assert.Equal("无物流", Row(id, "ZT999")["type"]);
             Assert.Equal("中通", Row(id, "ZT999")["company"]);
+            Assert.Equal("13", SQLite.GetSingle("SELECT count(*) FROM task_item_" + id + " WHERE state = '1';").ToString());
         }
 
         [Fact]

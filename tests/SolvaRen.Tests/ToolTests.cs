@@ -51,5 +51,23 @@ namespace SolvaRen.Tests
             DataTable rows = SQLite.GetDataTable("SELECT order_number, type FROM task_item_" + id + " ORDER BY id;");
             Assert.Equal(new object[] { "已签收", "异常件", System.DBNull.Value, "无物流" }, new[] { rows.Rows[0][1], rows.Rows[1][1], rows.Rows[2][1], rows.Rows[3][1] });
         }
+
+        [Fact]
+        public void NewDatabaseHoldsTheSettingsAndRulesTheScreensParse()
+        {
+            Env.FreshDb();
+            foreach (string key in new[] { "REMENBER_PSW", "RULE_INDEX", "WULIU_TYPE", "WULIU_ORDER" })
+            {
+                Assert.Equal(0, int.Parse(Tool.getConfig(key)));
+            }
+            Assert.Null(Tool.getConfig("WULIU_COUNT"));
+            for (int id = 0; id < 3; id++)
+            {
+                var rule = Newtonsoft.Json.Linq.JObject.Parse(SQLite.GetSingle("SELECT content FROM rule_config WHERE id = @p0;", id).ToString());
+                Assert.Equal(48, int.Parse(rule["delay_stop_time"].ToString()));
+                Assert.Equal(2, int.Parse(rule["cuofen_count"].ToString()));
+                Assert.Equal("", rule["cuofen_model"].ToString());
+            }
+        }
     }
 }
