@@ -26,14 +26,12 @@ namespace SolvaRen.Controller
             return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         }
 
-        public static List<string> orderList(string orderText)
+        /// <summary>
+        /// 任务的单号表是否已建好（任务首次运行时建表）
+        /// </summary>
+        public static bool itemsMade(object taskId)
         {
-            List<string> list = new List<string>();
-            foreach (string line in (orderText ?? "").Replace("\r", "").Split('\n'))
-            {
-                if (!line.Trim().Equals("")) list.Add(line.Trim());
-            }
-            return list;
+            return SQLite.GetSingle("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = @p0;", "task_item_" + taskId).ToString() != "0";
         }
 
         /// <summary>
@@ -41,7 +39,7 @@ namespace SolvaRen.Controller
         /// </summary>
         public static JObject createTask(string companyCode, string company, string orderText, string phoneText, string remark)
         {
-            List<string> orders = orderList(orderText);
+            List<string> orders = Tool.splitLines(orderText);
             JObject json = APIUtil.pushSearchOrderLog(orders.Count, company, orderText);
             if (!(bool)json["success"])
             {
@@ -97,14 +95,14 @@ namespace SolvaRen.Controller
         {
             long id = Convert.ToInt64(task["id"]);
             string table = "task_item_" + id;
-            if (SQLite.GetSingle("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = @p0;", table).ToString() == "0")
+            if (!itemsMade(id))
             {
                 var sqlList = new List<KeyValuePair<string, object[]>>();
                 sqlList.Add(new KeyValuePair<string, object[]>("CREATE TABLE " + table + @" (id INTEGER PRIMARY KEY AUTOINCREMENT, task_id INTEGER,
                     order_number TEXT, company TEXT, query_time TEXT, send_time TEXT, new_time TEXT, info_count INTEGER, info TEXT, type TEXT,
                     state TEXT, time_com TEXT, send_time_to_now TEXT, new_time_to_now TEXT, now_province TEXT, now_city TEXT, delay_info TEXT,
                     cuofen_info TEXT, remark TEXT, is_star char(1), qianshou_time char(20), qianshou_info TEXT, zhongliang char(20));", new object[0]));
-                foreach (string order in orderList(task["order_text"].ToString()))
+                foreach (string order in Tool.splitLines(task["order_text"].ToString()))
                 {
                     sqlList.Add(new KeyValuePair<string, object[]>("INSERT INTO " + table + " (task_id, order_number, company, info_count, state, is_star) VALUES (@p0, @p1, @p2, 0, '0', '0');",
                         new object[] { id, order, task["company"].ToString() }));
@@ -114,6 +112,7 @@ namespace SolvaRen.Controller
             string code = task["company_code"].ToString();
             int onceCount = code == "zto" ? ZhongTong.onceCount : code == "jitu" ? JiTu.onceCount : code == "auto" ? BaiDu.onceCount : FengWang.onceCount;
             DataTable todo = SQLite.GetDataTable("SELECT order_number FROM " + table + " WHERE state = '0' ORDER BY id ASC;");
+            long total = Convert.ToInt64(SQLite.GetSingle("SELECT count(*) FROM " + table + ";"));
             for (int i = 0; i < todo.Rows.Count; i += onceCount)
             {
                 List<string> batch = new List<string>();
@@ -131,7 +130,6 @@ namespace SolvaRen.Controller
                     Console.WriteLine(ex);
                 }
                 long done = Convert.ToInt64(SQLite.GetSingle("SELECT count(*) FROM " + table + " WHERE state <> '0';"));
-                long total = Convert.ToInt64(SQLite.GetSingle("SELECT count(*) FROM " + table + ";"));
                 SQLite.ExecuteSql("UPDATE task SET rate = @p0 WHERE id = @p1;", (total == 0 ? 100 : done * 100 / total) + "%", id);
             }
             if (SQLite.GetSingle("SELECT count(*) FROM " + table + " WHERE state = '0';").ToString() == "0")

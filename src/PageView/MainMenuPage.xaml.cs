@@ -92,7 +92,7 @@ namespace SolvaRen.PageView
 
         private void queryButton_Click(object sender, RoutedEventArgs e)
         {
-            if (QueryQueue.orderList(orderText.Text).Count < 1)
+            if (Tool.splitLines(orderText.Text).Count < 1)
             {
                 MessageBox.Show("请输入需要查询的快递单号", "提示");
                 return;
@@ -119,7 +119,7 @@ namespace SolvaRen.PageView
                 MessageBox.Show("请选择任务", "提示");
                 return null;
             }
-            if (SQLite.GetSingle("SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name = @p0;", "task_item_" + rowView.Row["id"]).ToString() == "0")
+            if (!QueryQueue.itemsMade(rowView.Row["id"]))
             {
                 MessageBox.Show("该任务尚未开始查询，请稍候", "提示");
                 return null;

@@ -119,11 +119,32 @@ namespace SolvaRen.Util
         }
 
         /// <summary>
+        /// 非空的各行，去掉首尾空白
+        /// </summary>
+        public static List<string> splitLines(string text)
+        {
+            List<string> list = new List<string>();
+            foreach (string line in (text ?? "").Replace("\r", "").Split('\n'))
+            {
+                if (!line.Trim().Equals("")) list.Add(line.Trim());
+            }
+            return list;
+        }
+
+        /// <summary>
+        /// 某快递某类型关键词的配置名
+        /// </summary>
+        public static string wuliuKeyName(string company, int typeIndex)
+        {
+            return "WULIU_KEY_" + WULIU_KEYS[typeIndex, 0] + "_" + company;
+        }
+
+        /// <summary>
         /// 某快递某类型的关键词，每行一个，未设置时取默认值
         /// </summary>
         public static string getWuliuKey(string company, int typeIndex)
         {
-            return getConfig("WULIU_KEY_" + WULIU_KEYS[typeIndex, 0] + "_" + company) ?? WULIU_KEYS[typeIndex, 1];
+            return getConfig(wuliuKeyName(company, typeIndex)) ?? WULIU_KEYS[typeIndex, 1];
         }
 
         /// <summary>
@@ -135,11 +156,7 @@ namespace SolvaRen.Util
             List<string>[] keys = new List<string>[3];
             for (int k = 0; k < 3; k++)
             {
-                keys[k] = new List<string>();
-                foreach (string key in getWuliuKey(company, k).Replace("\r", "").Split('\n'))
-                {
-                    if (!key.Trim().Equals("")) keys[k].Add(key.Trim());
-                }
+                keys[k] = splitLines(getWuliuKey(company, k));
             }
             DataTable dt = SQLite.GetDataTable("SELECT id, info, info_count FROM task_item_" + long.Parse(taskId) + " WHERE state = '1';");
             List<KeyValuePair<string, object[]>> sqlList = new List<KeyValuePair<string, object[]>>();

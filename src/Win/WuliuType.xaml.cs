@@ -27,7 +27,7 @@ namespace SolvaRen.Win
             TextBox[] boxes = { key0, key1, key2 };
             for (int i = 0; i < boxes.Length; i++)
             {
-                Tool.saveConfig("WULIU_KEY_" + Tool.WULIU_KEYS[i, 0] + "_" + company, boxes[i].Text);
+                Tool.saveConfig(Tool.wuliuKeyName(company, i), boxes[i].Text);
             }
             isOK = true;
             Close();
