@@ -16,6 +16,8 @@ namespace SolvaRen
         public MainWindow()
         {
             InitializeComponent();
+            // 页面切换不留后退记录，已登录后不能退回加载页或登录页
+            mainFrame.Navigated += (sender, e) => { while (mainFrame.CanGoBack) mainFrame.RemoveBackEntry(); };
             changePage("login");
         }
 

@@ -48,9 +48,9 @@ namespace SolvaRen.PageView
 
         public void loadTasks()
         {
-            int index = taskGrid.SelectedIndex;
+            object id = taskGrid.SelectedValue;
             taskGrid.ItemsSource = SQLite.GetDataTable("SELECT * FROM task ORDER BY id DESC;").DefaultView;
-            taskGrid.SelectedIndex = index;
+            taskGrid.SelectedValue = id;
         }
 
         /// <summary>
@@ -84,7 +84,11 @@ namespace SolvaRen.PageView
         /// </summary>
         private void queued()
         {
-            APIUtil.getUserInfo();
+            if (!APIUtil.getUserInfo())
+            {
+                parentWindows.changePage("login");
+                return;
+            }
             showAccount();
             loadTasks();
             startQueue();
@@ -207,7 +211,11 @@ namespace SolvaRen.PageView
             MessageBox.Show(order["message"].ToString(), "提示");
             if ((bool)order["success"])
             {
-                APIUtil.getUserInfo();
+                if (!APIUtil.getUserInfo())
+                {
+                    parentWindows.changePage("login");
+                    return;
+                }
                 showAccount();
             }
         }

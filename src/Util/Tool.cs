@@ -14,7 +14,7 @@ namespace SolvaRen.Util
     class Tool
     {
         // 物流类型关键词的默认值，与各快递解析时的固定词相同
-        public static readonly string[,] WULIU_KEYS = { { "已签收", "签收" }, { "代收", "代收" }, { "异常件", "退回" } };
+        public static readonly string[,] WULIU_KEYS = { { "已签收", "签收\r\n出库扫描" }, { "代收", "代收" }, { "异常件", "退回" } };
 
         /// <summary>
         /// 时间戳：true 为秒，false 为毫秒

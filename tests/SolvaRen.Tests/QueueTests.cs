@@ -101,6 +101,7 @@ namespace SolvaRen.Tests
             Assert.Equal("代收", row["type"]);
             Assert.Equal("24小时", row["time_com"]);
             Assert.Equal("无物流", Row(id, "YT801")["type"]);
+            Assert.Equal("智能识别", Row(id, "YT801")["company"]);
             Assert.NotEqual(QueryQueue.WAITING, LastTask()["complete_time"]);
         }
 

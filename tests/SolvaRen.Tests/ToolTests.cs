@@ -37,10 +37,14 @@ namespace SolvaRen.Tests
             Env.Server.Couriers.Add("JT501", "极兔", "", new[] { "2026-12-04 12:00:00", "快件已存放丰巢", "江苏省", "南京市" },
                 new[] { "2026-12-03 12:00:00", "地址不详，联系收件人", "江苏省", "南京市" });
             Env.Server.Couriers.Add("JT502", "极兔", "", new[] { "2026-12-04 12:00:00", "快件到达转运中心", "江苏省", "南京市" });
-            QueryQueue.createTask("jitu", "极兔", "JT500\nJT501\nJT502\nJT503\n", "", "");
+            Env.Server.Couriers.Add("JT504", "极兔", "", new[] { "2026-12-04 12:00:00", "快件出库扫描", "江苏省", "南京市" });
+            QueryQueue.createTask("jitu", "极兔", "JT500\nJT501\nJT502\nJT503\nJT504\n", "", "");
             QueryQueue.runQueue();
             long id = (long)SQLite.GetSingle("SELECT max(id) FROM task;");
             Assert.Equal("运输中", SQLite.GetSingle("SELECT type FROM task_item_" + id + " WHERE order_number = 'JT500';"));
+            // 默认关键词与解析时的固定词相同，重设不改变类型
+            Tool.wuliuReSet("极兔", id.ToString());
+            Assert.Equal("已签收", SQLite.GetSingle("SELECT type FROM task_item_" + id + " WHERE order_number = 'JT504';"));
 
             Tool.saveConfig("WULIU_KEY_已签收_极兔", "签收\r\n妥投\r\n");
             Tool.saveConfig("WULIU_KEY_代收_极兔", "丰巢");
