@@ -38,7 +38,7 @@ namespace SolvaRen.KuaiDi
                 string nu = jo["nu"].ToString().Trim();
                 strs.Add(FengWang.routeSql(taskId, nu, jo["context"] as JArray, "desc"));
                 strs.Add(new KeyValuePair<string, object[]>("UPDATE task_item_" + long.Parse(taskId) + " SET company = coalesce(nullif(@p0, ''), company) WHERE order_number = @p1;",
-                    new object[] { (string)jo["company"] ?? "", nu }));
+                    new object[] { (string)jo["company"], nu }));
             }
             SQLite.ExecuteSqlTran(strs);
         }
