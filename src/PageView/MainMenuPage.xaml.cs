@@ -23,7 +23,8 @@ namespace SolvaRen.PageView
         {
             InitializeComponent();
             this.parentWindows = parentWindows;
-            showAccount();
+            //每次显示主菜单时刷新账号信息（重新登录后页面是同一个）
+            Loaded += (sender, e) => showAccount();
             loadTasks();
             loadVipMenu();
             //查询进行中时刷新任务进度
