@@ -10,7 +10,7 @@ namespace SolvaRen.API
     class APIUtil
     {
         public static CookieContainer coockie = null;
-        public static string comUrl = "http://service.example/api";
+        public static string comUrl = "https://service.example/api";
         public static JObject userInfo = null;
 
         public static string token;

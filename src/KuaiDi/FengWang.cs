@@ -62,6 +62,8 @@ namespace SolvaRen.KuaiDi
             HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
             string res = streamReader.ReadToEnd();
+            streamReader.Close();
+            httpWebResponse.Close();
 
             return res;
         }

@@ -24,10 +24,10 @@ namespace SolvaRen.KuaiDi
             string appToken = "YOUR_APP_TOKEN";
             string apiURL = Tool.getConfig("JITU_API_URL");
             string sendStr = "{\"billCodes\":\"";
-            foreach (var item in orderList)
+            for (int index = 0; index < orderList.Count; index++)
             {
+                var item = orderList[index];
                 sendStr += item;
-                int index = orderList.IndexOf(item);
                 if (index != orderList.Count - 1)
                 {
                     sendStr += ",";
@@ -57,6 +57,8 @@ namespace SolvaRen.KuaiDi
             HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             StreamReader streamReader = new StreamReader(httpWebResponse.GetResponseStream(), Encoding.UTF8);
             string res = streamReader.ReadToEnd();
+            streamReader.Close();
+            httpWebResponse.Close();
 
             return res;
         }

@@ -20,10 +20,10 @@ namespace SolvaRen.KuaiDi
             string key = "YOUR_COMPANY_KEY";    // 这里替换为贵司的key
             string apiUrl = Tool.getConfig("ZTO_API_URL");
             string oo = "";
-            foreach (String o in orderList)
+            for (int i = 0; i < orderList.Count; i++)
             {
+                String o = orderList[i];
                 oo = oo + "'" + o + "'";
-                int i = orderList.IndexOf(o);
                 if (!(i == (orderList.Count() - 1)))
                 {
                     oo += ",";
@@ -34,7 +34,7 @@ namespace SolvaRen.KuaiDi
             var data = md5.ComputeHash(Encoding.UTF8.GetBytes(dataString));
             var dataDigest = Convert.ToBase64String(data);
 
-            string param = "data=[" + oo + "]" + "&data_digest=" + dataDigest + "&msg_type=NEW_TRACES" + "&company_id=" + key;
+            string param = "data=" + WebUtility.UrlEncode("[" + oo + "]") + "&data_digest=" + WebUtility.UrlEncode(dataDigest) + "&msg_type=NEW_TRACES" + "&company_id=" + WebUtility.UrlEncode(key);
             byte[] postBytes = Encoding.UTF8.GetBytes(param);
 
             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
@@ -49,6 +49,8 @@ namespace SolvaRen.KuaiDi
             HttpWebResponse webResponse = (HttpWebResponse)httpRequest.GetResponse();
             var readStream = new System.IO.StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
             var result = readStream.ReadToEnd();
+            readStream.Close();
+            webResponse.Close();
             return result;
         }
 

@@ -3,6 +3,8 @@ using SolvaRen.API;
 using SolvaRen.Util;
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -45,8 +47,16 @@ namespace SolvaRen.PageView
             if (int.Parse(Tool.getConfig("REMENBER_PSW")) == 1 && !Tool.getConfig("REMENBER_VALUE").Equals(""))
             {
                 remenberButton.IsChecked = true;
-                pswTextBox.Password = Tool.getConfig("REMENBER_VALUE");
-                psw = Tool.getConfig("REMENBER_VALUE");
+                try
+                {
+                    //记住的密码按当前 Windows 用户加密保存；解不开时（如旧版存下的明文）留空，重新输入
+                    pswTextBox.Password = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Tool.getConfig("REMENBER_VALUE")), null, DataProtectionScope.CurrentUser));
+                }
+                catch (Exception)
+                {
+
+                }
+                psw = pswTextBox.Password;
             }
             usernameTextBox.Text = Tool.getConfig("REMENBER_USERNAME");
 
@@ -136,7 +146,7 @@ namespace SolvaRen.PageView
             {
                 //记住密码
                 Tool.saveConfig("REMENBER_PSW", "1");
-                Tool.saveConfig("REMENBER_VALUE", psw);
+                Tool.saveConfig("REMENBER_VALUE", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(psw ?? ""), null, DataProtectionScope.CurrentUser)));
             }
             else
             {

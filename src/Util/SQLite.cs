@@ -35,7 +35,7 @@ namespace SolvaRen.Util
         private static readonly string[,] DEFAULT_CONFIG = {
             { "REMENBER_PSW", "0" }, { "REMENBER_VALUE", "" }, { "REMENBER_USERNAME", "" }, { "RULE_INDEX", "0" },
             { "WULIU_TYPE", "0" }, { "WULIU_ORDER", "0" }, { "MORE_KEY", "" }, { "EXCEL_OUT_PATH", "" },
-            { "SERVICE_URL", "http://service.example/api" },
+            { "SERVICE_URL", "https://service.example/api" },
             { "WELCOME_URL", "http://yun.zhuzhufanli.com/mini/welcome/" },
             { "ZTO_API_URL", "http://japi.zto.cn/traceInterfaceNewTraces" },
             { "JITU_API_URL", "https://openapi.jtexpress.com.cn/webopenplatformapi/api/logistics/trace" },

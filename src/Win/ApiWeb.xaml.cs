@@ -30,10 +30,15 @@ namespace SolvaRen.Win
                 try
                 {
                     // The async lambda returns at its first await, so htmlStr is usually the
-                    // previous poll's HTML.
+                    // previous poll's HTML. A failed script call is skipped like any failed poll.
                     this.Dispatcher.Invoke(new Action(async () => {
-                        var result = await this.webView.ExecuteScriptAsync("document.documentElement.outerHTML");
-                        htmlStr = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(result);
+                        try
+                        {
+                            var result = await this.webView.ExecuteScriptAsync("document.documentElement.outerHTML");
+                            htmlStr = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(result);
+                        }
+                        catch {
+                        }
                     }));
                     var arr = System.Text.RegularExpressions.Regex.Split(htmlStr, "tokenV2=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (arr.Length > 1)

@@ -22,12 +22,8 @@ namespace SolvaRen.Win
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             string text = keyText.Text;
-            // One keyword per line; a trailing newline leaves an empty last element that is not
-            // counted, so "a\nb\n" gives 2.
-            string[] textList = text.Split('\n');
-            int keyCount = textList.Length;
-            if (textList[textList.Length - 1].Equals(""))
-                keyCount--;
+            // One keyword per line; blank lines are not counted, so "a\r\n\r\nb\r\n" gives 2.
+            int keyCount = Util.Tool.splitLines(text).Count;
 
             if (keyCount <= 0)
             {
@@ -48,10 +44,7 @@ namespace SolvaRen.Win
         {
             TextBox textBox = sender as TextBox;
             string text = textBox.Text;
-            string[] textList = text.Split('\n');
-            int keyCount = textList.Length;
-            if (textList[textList.Length - 1].Equals(""))
-                keyCount--;
+            int keyCount = Util.Tool.splitLines(text).Count;
             StackPanel stackPanel = (StackPanel)textBox.Parent;
             int index = stackPanel.Children.IndexOf(textBox);
             // Expects the label right before the text box and its text to hold one "[n]" pair,

@@ -213,6 +213,8 @@ namespace SolvaRen.Win
         //查看详情
         private void btnInfo(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             new OrderMessage("物流信息", String.Format("快递公司：{0}   单号：{1}\n\n{2}", row["company"], row["order_number"], row["info"])).ShowDialog();
         }
@@ -228,6 +230,8 @@ namespace SolvaRen.Win
 
         private void btnRemakr(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             OrderRemake orderRemake = new OrderRemake();
             orderRemake.remarkText.Text = row["remark"].ToString();
@@ -243,6 +247,8 @@ namespace SolvaRen.Win
 
         private void btnBaidu(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             Tool.openExplore(String.Format("https://www.baidu.com/s?ie=utf-8&f=8&rsv_bp=1&ch=1&wd={0}{1}快递", row["order_number"], row["company"]));
         }
@@ -295,25 +301,25 @@ namespace SolvaRen.Win
                 DataTable new_dt = dtTemp.Clone();
                 for (int i = 0; i < dtTemp.Rows.Count; i++)
                 {
-                    Match match = Regex.Match(dtTemp.Rows[i]["order_number"].ToString(), queryKey);
+                    Match match = Regex.Match(dtTemp.Rows[i]["order_number"].ToString(), Regex.Escape(queryKey));
                     if (match.Length > 0)
                     {
                         new_dt.Rows.Add(dtTemp.Rows[i].ItemArray);
                         continue;
                     }
-                    match = Regex.Match(dtTemp.Rows[i]["company"].ToString(), queryKey);
+                    match = Regex.Match(dtTemp.Rows[i]["company"].ToString(), Regex.Escape(queryKey));
                     if (match.Length > 0)
                     {
                         new_dt.Rows.Add(dtTemp.Rows[i].ItemArray);
                         continue;
                     }
-                    match = Regex.Match(dtTemp.Rows[i]["info"].ToString(), queryKey);
+                    match = Regex.Match(dtTemp.Rows[i]["info"].ToString(), Regex.Escape(queryKey));
                     if (match.Length > 0)
                     {
                         new_dt.Rows.Add(dtTemp.Rows[i].ItemArray);
                         continue;
                     }
-                    match = Regex.Match(dtTemp.Rows[i]["remark"].ToString(), queryKey);
+                    match = Regex.Match(dtTemp.Rows[i]["remark"].ToString(), Regex.Escape(queryKey));
                     if (match.Length > 0)
                     {
                         new_dt.Rows.Add(dtTemp.Rows[i].ItemArray);
@@ -684,7 +690,7 @@ namespace SolvaRen.Win
                                     string delay_paisong_1model = ruleJson["delay_paisong_1model"].ToString();
                                     delay_paisong_1model = delay_paisong_1model.Replace("XXX", ".+?");
                                     delay_paisong_1model = delay_paisong_1model.Replace("\r", "");
-                                    delay_paisong_1model = delay_paisong_1model.Replace(" ", "\\s");
+                                    delay_paisong_1model = delay_paisong_1model.Replace(" ", "");
                                     string[] delay_paisong_1modelArr = delay_paisong_1model.Split('\n');
                                     Match isPaiSong = null;
                                     for (int q = 0; q < delay_paisong_1modelArr.Length; q++)
@@ -783,6 +789,8 @@ namespace SolvaRen.Win
         }
         private void btnYanwu(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             if (row["delay_info"] == null || row["delay_info"].ToString().Equals(""))
             {
@@ -796,6 +804,8 @@ namespace SolvaRen.Win
         private void btnCuofen(object sender, RoutedEventArgs e)
         {
 
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             if (row["cuofen_info"] == null || row["cuofen_info"].ToString().Equals(""))
             {
@@ -807,6 +817,8 @@ namespace SolvaRen.Win
         }
         private void btnCopy(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             String copyStr = row["order_number"].ToString();
             Clipboard.SetDataObject(copyStr);
@@ -851,8 +863,7 @@ namespace SolvaRen.Win
             }
             String whereStr = "";
             // Blank lines are ignored. Each remaining key adds four LIKE conditions joined with
-            // OR. If every line is blank, whereStr stays empty and the query becomes "WHERE  ORDER
-            // BY", which SQLite rejects.
+            // OR. MoreKeyQuery accepts only text with a non-blank line, so whereStr is never empty.
             String[] keyArray = moreKeyQuery.keyStr.Replace("\r", "").Split('\n');
             foreach (string key in keyArray)
             {

@@ -73,6 +73,12 @@ namespace SolvaRen.Win
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
+            // The task and its company are read from the first row, so an empty page is not exported.
+            if (dt.Rows.Count < 1)
+            {
+                MessageBox.Show("当前页没有可导出的单号", "提示");
+                return;
+            }
             System.Windows.Forms.FolderBrowserDialog dialog = new System.Windows.Forms.FolderBrowserDialog();
             dialog.SelectedPath = Tool.getConfig("EXCEL_OUT_PATH");
             if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -184,7 +190,12 @@ namespace SolvaRen.Win
                     firstWl = infoList[0];
                     lastWl = infoList[infoList.Length - 1];
                     // Because the list is newest first, the last element fills the first-entry
-                    // columns and element 0 fills the latest-entry columns.
+                    // columns and element 0 fills the latest-entry columns. An entry without a '|'
+                    // has no time and is written whole as the text.
+                    if (lastWl.IndexOf('|') == -1)
+                        lastWl = "|" + lastWl;
+                    if (firstWl.IndexOf('|') == -1)
+                        firstWl = "|" + firstWl;
                     dr["第一条物流时间"] = lastWl.Split('|')[0];
                     dr["第一条物流"] = lastWl.Split('|')[1];
                     dr["最新一条物流时间"] = firstWl.Split('|')[0];
@@ -243,9 +254,9 @@ namespace SolvaRen.Win
                         }
                         catch (Exception es)
                         {
-                            // An entry without a '|' takes its time from the previous entry and is
-                            // written whole as the text.
-                            dr[string.Format("第{0}条物流信息时间", j + 1)] = infoList[j-1].Split('|')[0];
+                            // An entry without a '|' takes its time from the previous entry, if any, and
+                            // is written whole as the text.
+                            dr[string.Format("第{0}条物流信息时间", j + 1)] = j > 0 ? infoList[j-1].Split('|')[0] : "";
                             dr[string.Format("第{0}条物流信息", j + 1)] = infoList[j];
                         }
                     }

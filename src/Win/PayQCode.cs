@@ -53,11 +53,12 @@ namespace SolvaRen.Win
             System.Drawing.Bitmap map = writer.Write(content);
 
             // GetHbitmap creates a GDI handle that WPF copies from; it is released with
-            // DeleteObject right after to avoid leaking GDI objects.
+            // DeleteObject right after, and the bitmap disposed, to avoid leaking GDI objects.
             IntPtr ptr = map.GetHbitmap();
             BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(ptr, IntPtr.Zero, Int32Rect.Empty,
             System.Windows.Media.Imaging.BitmapSizeOptions.FromEmptyOptions());
             DeleteObject(ptr);
+            map.Dispose();
             return bitmapSource;
         }
     }

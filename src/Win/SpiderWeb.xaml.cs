@@ -17,6 +17,8 @@ namespace SolvaRen.Win
         {
             InitializeComponent();
             System.Threading.Thread thread = new System.Threading.Thread(new System.Threading.ThreadStart(this.queryToken));
+            // A background thread, so that polling never keeps the process alive once the window is gone.
+            thread.IsBackground = true;
             thread.Start();
         }
         public string baiduToken = "";
@@ -29,10 +31,16 @@ namespace SolvaRen.Win
                 try
                 {
                     // Invoke returns once the script call starts; htmlStr is filled in a later
-                    // pass.
+                    // pass. The script result is a JSON string, decoded here; a failed call is
+                    // skipped like any failed pass.
                     this.Dispatcher.Invoke(new Action(async () => {
-                        var result = await this.webView.ExecuteScriptAsync("document.documentElement.outerHTML");
-                        htmlStr = result.ToString();
+                        try
+                        {
+                            var result = await this.webView.ExecuteScriptAsync("document.documentElement.outerHTML");
+                            htmlStr = Newtonsoft.Json.JsonConvert.DeserializeObject<string>(result);
+                        }
+                        catch {
+                        }
                     }));
                     var arr = System.Text.RegularExpressions.Regex.Split(htmlStr, "tokenV2=", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                     if (arr.Length > 1) {

@@ -139,6 +139,8 @@ namespace SolvaRen.Win
 
         private void btnInfo(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
             new SolvaRen.Win.OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", rowView["company"], rowView["order_number"], rowView["info"])).ShowDialog();
         }
@@ -152,6 +154,8 @@ namespace SolvaRen.Win
 
         private void btnRemakr(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
             SolvaRen.Win.OrderRemake orderRemake = new SolvaRen.Win.OrderRemake();
             orderRemake.remarkText.Text = rowView["remark"].ToString();
@@ -168,6 +172,8 @@ namespace SolvaRen.Win
         }
         private void btnBaidu(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
             Util.Tool.openExplore(string.Format("https://www.baidu.com/s?ie=utf-8&f=8&rsv_bp=1&ch=1&wd={0}{1}快递", rowView["order_number"], rowView["company"]));
         }
@@ -263,7 +269,7 @@ namespace SolvaRen.Win
                 for (int i = 0; i < 基础表格.Rows.Count; i++)
                 {
                     // 正则匹配判断 单号
-                    System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["order_number"].ToString(), queryKey);
+                    System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["order_number"].ToString(), System.Text.RegularExpressions.Regex.Escape(queryKey));
                     // Only a non-empty match counts. A pattern that can match zero characters does
                     // not select every row.
                     if (m.Length > 0)
@@ -274,20 +280,20 @@ namespace SolvaRen.Win
                         resultTable.Rows.Add(基础表格.Rows[i].ItemArray);
                         continue;
                     }
-                    m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["company"].ToString(), queryKey);
+                    m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["company"].ToString(), System.Text.RegularExpressions.Regex.Escape(queryKey));
                     if (m.Length > 0)
                     {
                         resultTable.Rows.Add(基础表格.Rows[i].ItemArray);
                         continue;
                     }
                     // 正则匹配判断 信息
-                    m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["info"].ToString(), queryKey);
+                    m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["info"].ToString(), System.Text.RegularExpressions.Regex.Escape(queryKey));
                     if (m.Length > 0)
                     {
                         resultTable.Rows.Add(基础表格.Rows[i].ItemArray);
                         continue;
                     }
-                    m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["remark"].ToString(), queryKey);
+                    m = System.Text.RegularExpressions.Regex.Match(基础表格.Rows[i]["remark"].ToString(), System.Text.RegularExpressions.Regex.Escape(queryKey));
                     if (m.Length > 0)
                     {
                         resultTable.Rows.Add(基础表格.Rows[i].ItemArray);
@@ -349,6 +355,8 @@ namespace SolvaRen.Win
 
         private void btnCopy(object sender, RoutedEventArgs e)
         {
+            if (dataGrid.SelectedItem == null)
+                return;
             DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
             string copyStr = rowView["order_number"].ToString();
             Clipboard.SetDataObject(copyStr);
@@ -425,8 +433,12 @@ namespace SolvaRen.Win
             if (row == null)
             {
                 // A double-click with no selection falls back to the first row before the details
-                // are shown.
+                // are shown; a tab with no rows shows nothing.
                 dataGrid.SelectedIndex = 0;
+            }
+            if (dataGrid.SelectedItem == null)
+            {
+                return;
             }
             // 打开物流详情
             // 双击打开订单详情

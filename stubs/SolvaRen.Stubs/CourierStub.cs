@@ -8,6 +8,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Web;
 
 namespace SolvaRen.Stubs
@@ -16,6 +18,8 @@ namespace SolvaRen.Stubs
     {
         private readonly Dictionary<string, JObject> parcels = new Dictionary<string, JObject>();
         public readonly string BaiduToken = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
+        // the partner id that the program signs its 中通 requests with
+        public string ZtoPartnerId = "YOUR_PARTNER_ID";
 
         public void Load(string json)
         {
@@ -42,8 +46,10 @@ namespace SolvaRen.Stubs
             switch (path)
             {
                 case "/zto":
-                    // form: data=['A','B']&data_digest=...; traces oldest first
-                    var form = HttpUtility.ParseQueryString(body.Replace("+", "%2B"));
+                    // form: data=['A','B']&data_digest=Base64(MD5(data + partner id)); traces oldest first
+                    var form = HttpUtility.ParseQueryString(body);
+                    if (form["data_digest"] != Convert.ToBase64String(MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(form["data"] + ZtoPartnerId))))
+                        return new JObject { ["status"] = false, ["message"] = "data_digest 校验失败" }.ToString();
                     var zto = new JArray();
                     foreach (string bill in JArray.Parse(form["data"]).Select(b => (string)b))
                     {

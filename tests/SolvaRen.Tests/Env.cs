@@ -23,9 +23,6 @@ namespace SolvaRen.Tests
             {
                 if (server == null)
                 {
-                    // The couriers' queries read their replies to the end without closing them: .NET Framework
-                    // then frees the connection, Mono only when the response is collected.
-                    ServicePointManager.DefaultConnectionLimit = 1000;
                     var probe = new TcpListener(IPAddress.Loopback, 0);
                     probe.Start();
                     int port = ((IPEndPoint)probe.LocalEndpoint).Port;

@@ -25,8 +25,9 @@ namespace SolvaRen.Tests
                 new[] { "2026-12-01 08:00:00", "快件已揽收", "浙江省", "杭州市" });
             Env.Server.Couriers.Add("ZT101", "中通", "", new[] { "2026-12-02 09:00:00", "快件已退回寄件人", "浙江省", "杭州市" },
                 new[] { "2026-12-01 09:00:00", "快件已揽收", "浙江省", "杭州市" });
+            // both batches of these numbers have a data_digest with a '+', which a form body must encode
             string more = "";
-            for (int i = 0; i < 10; i++) more += "ZT90" + i + "\n";
+            for (int i = 0; i < 10; i++) more += "ZT50" + i + "\n";
             Assert.True((bool)QueryQueue.createTask("zto", "中通", "ZT100\r\nZT101\r\nZT999\r\n" + more, "", "")["success"]);
             QueryQueue.runQueue();
 
