@@ -9,7 +9,7 @@ namespace SolvaRen.API
 {
     class APIUtil
     {
-        public static CookieContainer coockie = null;
+        public static CookieContainer cookie = null;
         public static string comUrl = "https://service.example/api";
         public static JObject userInfo = null;
 
@@ -84,7 +84,7 @@ namespace SolvaRen.API
             {
                 Common.login = false;
                 Common.needUpdateRate = false;
-                coockie = null;
+                cookie = null;
                 loginOut();
                 return false;
             }
@@ -152,11 +152,11 @@ namespace SolvaRen.API
 
         public static CookieContainer getCookie()
         {
-            if (coockie == null)
+            if (cookie == null)
             {
-                coockie = new CookieContainer();
+                cookie = new CookieContainer();
             }
-            return coockie;
+            return cookie;
         }
 
         public static JObject JsonUrl(string url, string type, JObject jsonData, CookieContainer cookie)

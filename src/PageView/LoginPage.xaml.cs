@@ -114,7 +114,7 @@ namespace SolvaRen.PageView
                     {
                         Dictionary<string, string> dic = new Dictionary<string, string>();
                         string postUrl = Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
-                        string result1 = HttpUtil.Post(postUrl, dic, Common.coocik);
+                        string result1 = HttpUtil.Post(postUrl, dic, Common.cookie);
                     }
                     catch (Exception)
                     {

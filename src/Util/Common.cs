@@ -13,6 +13,6 @@ namespace SolvaRen.Util
         public static bool needUpdateRate = false;
         public static string ZHUZHUYUN_APPPID = "";
         public static string ZHUZHUYUN_OUTERID = "";
-        public static CookieContainer coocik = new CookieContainer();
+        public static CookieContainer cookie = new CookieContainer();
     }
 }

@@ -49,7 +49,7 @@ namespace SolvaRen.Tests
             Tool.saveConfig("PROXY_HOST", "127.0.0.1");
             Tool.saveConfig("PROXY_PORT", Server.Port.ToString());
             APIUtil.comUrl = Tool.getConfig("SERVICE_URL");
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             APIUtil.userInfo = null;
         }
 

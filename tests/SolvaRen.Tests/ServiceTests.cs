@@ -24,7 +24,7 @@ namespace SolvaRen.Tests
             Assert.True(APIUtil.getZhuZhuYunKey());
             Assert.Equal(phone, Common.ZHUZHUYUN_OUTERID);
             string welcome = HttpUtil.Post(Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID,
-                new Dictionary<string, string>(), Common.coocik);
+                new Dictionary<string, string>(), Common.cookie);
             Assert.True((bool)JObject.Parse(welcome)["success"]);
 
             APIUtil.loginOut();
@@ -35,13 +35,13 @@ namespace SolvaRen.Tests
         public void ForgetResetsThePasswordOfTheSessionThatAskedForTheCode()
         {
             string phone = Env.SignIn(0);
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             Assert.False((bool)APIUtil.forgetPhoneCode("13600000000")["success"]);
             Assert.True((bool)APIUtil.forgetPhoneCode(phone)["success"]);
             string code = Env.Server.Service.SentCodes[phone];
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             Assert.False((bool)APIUtil.forget(code, phone, "new")["success"]);
-            APIUtil.coockie = null;
+            APIUtil.cookie = null;
             APIUtil.forgetPhoneCode(phone);
             Assert.True((bool)APIUtil.forget(Env.Server.Service.SentCodes[phone], phone, "new")["success"]);
             Assert.False((bool)APIUtil.login(phone, "secret")["success"]);
