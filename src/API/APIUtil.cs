@@ -21,16 +21,14 @@ namespace SolvaRen.API
             data.Add("order_num", num);
             data.Add("company", company);
             data.Add("note", content);
-            var obj = JsonUrl(comUrl + "/pushSearchOrderLog", "POST", data, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/pushSearchOrderLog", "POST", data, getCookie());
         }
         public static JObject register(string code, string phone, string password)
         {
             JObject data = new JObject();
             data.Add("password", password);
             data.Add("code", code);
-            var obj = JsonUrl(comUrl + "/register", "POST", data, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/register", "POST", data, getCookie());
         }
 
         public static JObject forget(string code, string phone, string password)
@@ -38,30 +36,26 @@ namespace SolvaRen.API
             JObject data = new JObject();
             data.Add("password", password);
             data.Add("code", code);
-            var obj = JsonUrl(comUrl + "/forget", "POST", data, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/forget", "POST", data, getCookie());
         }
 
         public static JObject registerPhoneCode(string phone)
         {
             JObject data = new JObject();
             data.Add("phone", phone);
-            var obj = JsonUrl(comUrl + "/sendPhoneCodeRegister", "POST", data, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/sendPhoneCodeRegister", "POST", data, getCookie());
         }
 
         public static JObject forgetPhoneCode(string phone)
         {
             JObject data = new JObject();
             data.Add("phone", phone);
-            var obj = JsonUrl(comUrl + "/sendPhoneCodeForget", "POST", data, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/sendPhoneCodeForget", "POST", data, getCookie());
         }
 
         public static void loginOut()
         {
-            var obj = JsonUrl(comUrl + "/loginOut", "POST", null, getCookie());
-            return;
+            JsonUrl(comUrl + "/loginOut", "POST", null, getCookie());
         }
 
         public static bool getUserInfo()
@@ -103,8 +97,7 @@ namespace SolvaRen.API
 
         public static JObject getVipMenu()
         {
-            var obj = JsonUrl(comUrl + "/getVipMenu", "POST", null, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/getVipMenu", "POST", null, getCookie());
         }
 
         public static string getConfigKeyRemark(string key)
@@ -119,8 +112,7 @@ namespace SolvaRen.API
 
         public static JObject getVipOrder()
         {
-            var obj = JsonUrl(comUrl + "/getVipOrder", "POST", null, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/getVipOrder", "POST", null, getCookie());
         }
 
         public static bool getZhuZhuYunKey()
@@ -137,8 +129,7 @@ namespace SolvaRen.API
 
         public static JObject vipPay(string type, string vipId, string pirce)
         {
-            var obj = JsonUrl(comUrl + "/vipPay/" + type + "/" + vipId + "/" + pirce + "", "POST", null, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/vipPay/" + type + "/" + vipId + "/" + pirce + "", "POST", null, getCookie());
         }
 
         public static JObject login(string phone, string password)
@@ -146,8 +137,7 @@ namespace SolvaRen.API
             JObject data = new JObject();
             data.Add("phone", phone);
             data.Add("password", password);
-            var obj = JsonUrl(comUrl + "/login", "POST", data, getCookie());
-            return obj;
+            return JsonUrl(comUrl + "/login", "POST", data, getCookie());
         }
 
         public static CookieContainer getCookie()

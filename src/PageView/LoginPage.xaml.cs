@@ -112,9 +112,8 @@ namespace SolvaRen.PageView
                     Common.login = true;
                     try
                     {
-                        Dictionary<string, string> dic = new Dictionary<string, string>();
                         string postUrl = Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
-                        string result1 = HttpUtil.Post(postUrl, dic, Common.cookie);
+                        HttpUtil.Post(postUrl, new Dictionary<string, string>(), Common.cookie);
                     }
                     catch (Exception)
                     {

@@ -31,7 +31,7 @@ namespace SolvaRen.PageView
 
         private void getCodeButton_Click(object sender, RoutedEventArgs e)
         {
-            var obj = APIUtil.registerPhoneCode(phoneTextBox.Text.ToString());
+            var obj = APIUtil.registerPhoneCode(phoneTextBox.Text);
             if (!(bool)obj["success"])
             {
                 System.Windows.MessageBox.Show(obj["message"].ToString(), "提示");
@@ -46,7 +46,7 @@ namespace SolvaRen.PageView
 
         private void regiterButton_Click(object sender, RoutedEventArgs e)
         {
-            var obj = APIUtil.register(codeTextBox.Text.ToString(), phoneTextBox.Text.ToString(), pswTextBox.Password.ToString());
+            var obj = APIUtil.register(codeTextBox.Text, phoneTextBox.Text, pswTextBox.Password);
             System.Windows.MessageBox.Show(obj["message"].ToString(), "提示");
             if (!(bool)obj["success"])
             {

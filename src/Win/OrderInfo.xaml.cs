@@ -30,8 +30,7 @@ namespace SolvaRen.Win
             dataGrid.AutoGenerateColumns = false;
             dataGrid.LoadingRow += dataGrid_LoadingRow;
             orderRowInfo = order.Rows[0];
-            DataRow row = orderRowInfo;
-            orderInfo.Content = String.Format("公司：{0} |  总单数：{1}  |  查询时间：{2} |  完成查询时间：{3}", row["company"], row["count"], row["create_time"], row["complete_time"]);
+            orderInfo.Content = String.Format("公司：{0} |  总单数：{1}  |  查询时间：{2} |  完成查询时间：{3}", orderRowInfo["company"], orderRowInfo["count"], orderRowInfo["create_time"], orderRowInfo["complete_time"]);
             //旧版本兼容：补充新增字段
             DataTable checkDt = SolvaRen.Util.SQLite.GetDataTable(String.Format("SELECT * FROM sqlite_master WHERE name = 'task_item_{0}' AND sql LIKE '%is_star%';", orderRowInfo["id"]));
             if (checkDt.Rows.Count < 1)
@@ -286,7 +285,7 @@ namespace SolvaRen.Win
 
         private void queryOrder(object sender, RoutedEventArgs e)
         {
-            queryKey = queryText.Text.ToString();
+            queryKey = queryText.Text;
             if (queryKey.Equals(""))
             {
                 // An empty key empties the 查找 tab (index 8) rather than showing every row.
@@ -894,8 +893,7 @@ namespace SolvaRen.Win
                 dataGridMenu.Visibility = Visibility.Collapsed;
                 return;
             }
-            String rowStr = rowView.Row.ToString();
-            Console.WriteLine(rowStr);
+            Console.WriteLine(rowView.Row.ToString());
         }
 
         private void dataGridMenu_Opened(object sender, RoutedEventArgs e)

@@ -20,7 +20,7 @@ namespace SolvaRen.Win
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            remarkStr = remarkText.Text.ToString();
+            remarkStr = remarkText.Text;
             isOK = true;
             Close();
         }

@@ -102,7 +102,7 @@ namespace SolvaRen.Win
                         throw new Exception();
                     }
                 }
-                catch (Exception error)
+                catch (Exception)
                 {
                     loaddingGrid.Visibility = Visibility.Hidden;
                     mainGrid.Visibility = Visibility.Visible;
@@ -252,7 +252,7 @@ namespace SolvaRen.Win
                             dr[string.Format("第{0}条物流信息时间", j + 1)] = infoList[j].Split('|')[0];
                             dr[string.Format("第{0}条物流信息", j + 1)] = infoList[j].Split('|')[1];
                         }
-                        catch (Exception es)
+                        catch (Exception)
                         {
                             // An entry without a '|' takes its time from the previous entry, if any, and
                             // is written whole as the text.

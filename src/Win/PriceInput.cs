@@ -21,7 +21,7 @@ namespace SolvaRen.Win
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            remarkStr = remarkText.Text.ToString();
+            remarkStr = remarkText.Text;
             try
             {
                 number = Convert.ToDouble(remarkStr.Trim());
@@ -29,7 +29,7 @@ namespace SolvaRen.Win
                     MessageBox.Show("请正确输入金额", "提示");
                     return;
                 }
-            } catch (Exception error)
+            } catch (Exception)
             {
                 MessageBox.Show("请正确输入金额", "提示");
                 return;

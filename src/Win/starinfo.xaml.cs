@@ -106,9 +106,7 @@ namespace SolvaRen.Win
             for (int j = 0; j < table.Rows.Count; j++)
             {
                 string info = table.Rows[j]["info"].ToString();
-                string[] sArr = info.Split('\n');
-                string firstInfo = sArr[0];
-                table.Rows[j]["firstInfo"] = firstInfo;
+                table.Rows[j]["firstInfo"] = info.Split('\n')[0];
             }
             return table;
         }
@@ -148,8 +146,7 @@ namespace SolvaRen.Win
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            DataTable aDt = viewDtArr[tabControl.SelectedIndex];
-            new SolvaRen.Win.OutExcel(aDt ,true).ShowDialog();
+            new SolvaRen.Win.OutExcel(viewDtArr[tabControl.SelectedIndex], true).ShowDialog();
         }
 
         private void btnRemakr(object sender, RoutedEventArgs e)
@@ -255,7 +252,7 @@ namespace SolvaRen.Win
 
         private void queryOrder(object sender, RoutedEventArgs e)
         {
-            queryKey = queryText.Text.ToString();
+            queryKey = queryText.Text;
             if (queryKey.Equals(""))
             {
                 viewDtArr[6] = new DataTable();
@@ -412,8 +409,7 @@ namespace SolvaRen.Win
                 dataGridMenu.Visibility = System.Windows.Visibility.Hidden;
                 return;
             }
-            string s = row.Row.ToString();
-            Console.WriteLine(s);
+            Console.WriteLine(row.Row.ToString());
         }
 
         private void dataGridMenu_Opened(object sender, RoutedEventArgs e)
