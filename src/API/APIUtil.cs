@@ -127,9 +127,9 @@ namespace SolvaRen.API
             return true;
         }
 
-        public static JObject vipPay(string type, string vipId, string pirce)
+        public static JObject vipPay(string type, string vipId, string price)
         {
-            return JsonUrl(comUrl + "/vipPay/" + type + "/" + vipId + "/" + pirce + "", "POST", null, getCookie());
+            return JsonUrl(comUrl + "/vipPay/" + type + "/" + vipId + "/" + price, "POST", null, getCookie());
         }
 
         public static JObject login(string phone, string password)

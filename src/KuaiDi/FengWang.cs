@@ -24,20 +24,20 @@ namespace SolvaRen.KuaiDi
 
             string timestamp = Tool.GetTimeStamp(false);
             JObject jsonData = new JObject();
-            JArray jak = new JArray();
+            JArray mailInfoList = new JArray();
             foreach (var item in orderList)
             {
-                JObject joo = new JObject();
-                joo["mailNo"] = item;
-                joo["phoneLastNumber"] = phoneStr;
-                jak.Add(joo);
+                JObject mailInfo = new JObject();
+                mailInfo["mailNo"] = item;
+                mailInfo["phoneLastNumber"] = phoneStr;
+                mailInfoList.Add(mailInfo);
             }
-            jsonData["mailInfoList"] = jak;
+            jsonData["mailInfoList"] = mailInfoList;
             string jsonStr = jsonData.ToString();
-            string str = jsonStr + appKey + timestamp;
+            string sign = jsonStr + appKey + timestamp;
             MD5 mD5 = MD5.Create();
-            byte[] array = mD5.ComputeHash(Encoding.UTF8.GetBytes(str));
-            str = Convert.ToBase64String(array);
+            byte[] hash = mD5.ComputeHash(Encoding.UTF8.GetBytes(sign));
+            sign = Convert.ToBase64String(hash);
 
 
 
@@ -48,7 +48,7 @@ namespace SolvaRen.KuaiDi
             httpWebRequest.ContentType = "application/json;charset=UTF-8";
             httpWebRequest.Headers.Add("appKey", appKey);
             httpWebRequest.Headers.Add("timestamp", timestamp);
-            httpWebRequest.Headers.Add("sign", str);
+            httpWebRequest.Headers.Add("sign", sign);
             httpWebRequest.Headers.Add("format", "json");//json xml
             httpWebRequest.Headers.Add("v", "1.0");
 

@@ -20,7 +20,7 @@ namespace SolvaRen.KuaiDi
 
         public static string onceQuery(List<string> orderList)
         {
-            string appKey = "YOUR_API_ACCOUNT";
+            string apiAccount = "YOUR_API_ACCOUNT";
             string appToken = "YOUR_APP_TOKEN";
             string apiURL = Tool.getConfig("JITU_API_URL");
             string sendStr = "{\"billCodes\":\"";
@@ -34,20 +34,20 @@ namespace SolvaRen.KuaiDi
                 }
             }
             sendStr += "\"}";
-            string jsonStr = "bizContent=" + sendStr;
+            string formStr = "bizContent=" + sendStr;
             string digestStr = sendStr + appToken;
             MD5 mD5 = MD5.Create();
-            byte[] array = mD5.ComputeHash(Encoding.UTF8.GetBytes(digestStr));
-            digestStr = Convert.ToBase64String(array);
+            byte[] hash = mD5.ComputeHash(Encoding.UTF8.GetBytes(digestStr));
+            digestStr = Convert.ToBase64String(hash);
 
             HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(apiURL);
             httpWebRequest.Method = "POST";
             httpWebRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
-            httpWebRequest.Headers.Add("apiAccount", appKey);
+            httpWebRequest.Headers.Add("apiAccount", apiAccount);
             httpWebRequest.Headers.Add("timestamp", Tool.GetTimeStamp(false));
             httpWebRequest.Headers.Add("digest", digestStr);
 
-            byte[] dataBytes = Encoding.UTF8.GetBytes(jsonStr);
+            byte[] dataBytes = Encoding.UTF8.GetBytes(formStr);
             httpWebRequest.ContentLength = dataBytes.Length;
             Stream requestStream = httpWebRequest.GetRequestStream();
             requestStream.Write(dataBytes, 0, dataBytes.Length);
@@ -69,10 +69,10 @@ namespace SolvaRen.KuaiDi
 
             foreach (JObject jo in jsonData["data"].ToArray())
             {
-                var jo2 = jo["details"] as JArray;
+                var details = jo["details"] as JArray;
 
                 //判断有没有轨迹记录
-                if (jo2.Count < 1)
+                if (details.Count < 1)
                 {
                     //没有轨迹记录
                     strs.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss") + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + Tool.resetInfoStr(jo["billCode"].ToString().Trim()) + "';");
@@ -82,11 +82,11 @@ namespace SolvaRen.KuaiDi
                     //存在轨迹记录
                     string info = "";
                     string type = "";
-                    if (jo2[0]["scanType"].ToString().IndexOf("签收") != -1 || jo2[0]["scanType"].ToString().IndexOf("出库扫描") != -1)
+                    if (details[0]["scanType"].ToString().IndexOf("签收") != -1 || details[0]["scanType"].ToString().IndexOf("出库扫描") != -1)
                     {
                         type = "已签收";
                     }
-                    else if (jo2[0]["scanType"].ToString().IndexOf("代收") != -1)
+                    else if (details[0]["scanType"].ToString().IndexOf("代收") != -1)
                     {
                         type = "代收";
                     }
@@ -94,7 +94,7 @@ namespace SolvaRen.KuaiDi
                     {
                         type = "运输中";
                     }
-                    foreach (JObject j in jo2)
+                    foreach (JObject j in details)
                     {
                         info = info + j["scanTime"].ToString() + " | " + j["desc"] + "\n\n";
                     }
@@ -102,8 +102,8 @@ namespace SolvaRen.KuaiDi
                     {
                         type = "异常件";
                     }
-                    DateTime dt0 = Convert.ToDateTime(jo2[jo2.Count - 1]["scanTime"]);
-                    DateTime dt1 = Convert.ToDateTime(jo2[0]["scanTime"]);
+                    DateTime dt0 = Convert.ToDateTime(details[details.Count - 1]["scanTime"]);
+                    DateTime dt1 = Convert.ToDateTime(details[0]["scanTime"]);
                     string com = Tool.time2hour((dt1 - dt0).TotalHours.ToString());
                     string sendTOW = Tool.time2hour((DateTime.Now - dt0).TotalHours.ToString());
                     string newTOW = Tool.time2hour((DateTime.Now - dt1).TotalHours.ToString());
@@ -119,9 +119,9 @@ namespace SolvaRen.KuaiDi
                             send_time_to_now='{10}',
                             new_time_to_now='{11}'
                             WHERE order_number = '{12}';",
-                        taskId, jo2.Count, DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), Tool.resetInfoStr(info),
-                                Tool.resetInfoStr(type), Tool.resetInfoStr(jo2[jo2.Count - 1]["scanTime"]), Tool.resetInfoStr(jo2[0]["scanTime"]), Tool.resetInfoStr(com)
-                                , Tool.resetInfoStr(jo2[0]["scanNetworkProvince"]), Tool.resetInfoStr(jo2[0]["scanNetworkCity"]), Tool.resetInfoStr(sendTOW), Tool.resetInfoStr(newTOW),
+                        taskId, details.Count, DateTime.Now.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss"), Tool.resetInfoStr(info),
+                                Tool.resetInfoStr(type), Tool.resetInfoStr(details[details.Count - 1]["scanTime"]), Tool.resetInfoStr(details[0]["scanTime"]), Tool.resetInfoStr(com)
+                                , Tool.resetInfoStr(details[0]["scanNetworkProvince"]), Tool.resetInfoStr(details[0]["scanNetworkCity"]), Tool.resetInfoStr(sendTOW), Tool.resetInfoStr(newTOW),
                                 Tool.resetInfoStr(jo["billCode"].ToString().Trim())));
                 }
             }

@@ -19,27 +19,27 @@ namespace SolvaRen.KuaiDi
             string partner_id = "YOUR_PARTNER_ID";            // 这里替换为贵司的partner_id
             string key = "YOUR_COMPANY_KEY";    // 这里替换为贵司的key
             string apiUrl = Tool.getConfig("ZTO_API_URL");
-            string oo = "";
+            string billCodes = "";
             for (int i = 0; i < orderList.Count; i++)
             {
-                String o = orderList[i];
-                oo = oo + "'" + o + "'";
+                String order = orderList[i];
+                billCodes = billCodes + "'" + order + "'";
                 if (!(i == (orderList.Count() - 1)))
                 {
-                    oo += ",";
+                    billCodes += ",";
                 }
             }
-            string dataString = "[" + oo + "]" + partner_id;
+            string dataString = "[" + billCodes + "]" + partner_id;
             var md5 = MD5.Create();
             var data = md5.ComputeHash(Encoding.UTF8.GetBytes(dataString));
             var dataDigest = Convert.ToBase64String(data);
 
-            string param = "data=" + WebUtility.UrlEncode("[" + oo + "]") + "&data_digest=" + WebUtility.UrlEncode(dataDigest) + "&msg_type=NEW_TRACES" + "&company_id=" + WebUtility.UrlEncode(key);
+            string param = "data=" + WebUtility.UrlEncode("[" + billCodes + "]") + "&data_digest=" + WebUtility.UrlEncode(dataDigest) + "&msg_type=NEW_TRACES" + "&company_id=" + WebUtility.UrlEncode(key);
             byte[] postBytes = Encoding.UTF8.GetBytes(param);
 
             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(apiUrl);
-            WebProxy proxy_set = new WebProxy(Tool.getConfig("PROXY_HOST"), int.Parse(Tool.getConfig("PROXY_PORT")));
-            httpRequest.Proxy = proxy_set;
+            WebProxy proxy = new WebProxy(Tool.getConfig("PROXY_HOST"), int.Parse(Tool.getConfig("PROXY_PORT")));
+            httpRequest.Proxy = proxy;
             httpRequest.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";
             httpRequest.Method = "POST";
             httpRequest.ContentLength = postBytes.Length;
@@ -62,53 +62,53 @@ namespace SolvaRen.KuaiDi
             foreach (string item in orderListNumber)
             {
                 JObject obj = null;
-                JArray trances = null;
-                Boolean b = false;
+                JArray traces = null;
+                Boolean found = false;
                 string safeItem = (item ?? "").Replace("'", "''");
                 for (int i = jsonData["data"].ToArray().Count() - 1; i > -1; i--)
                 {
                     obj = jsonData["data"][i] as JObject;
-                    trances = obj["traces"] as JArray;
+                    traces = obj["traces"] as JArray;
                     if (obj["billCode"].ToString().Trim().Equals(item))
                     {
-                        b = true;
+                        found = true;
                         break;
                     }
                 }
-                if (!b)
+                if (!found)
                 {
                     sqlList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + time + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + safeItem + "';");
                 }
-                else if (trances.Count < 1)
+                else if (traces.Count < 1)
                 {
                     sqlList.Add("UPDATE 'task_item_" + taskId + "' SET info_count = 0, query_time = '" + time + "', info='无物流', state='1', type='无物流' WHERE order_number = '" + safeItem + "';");
                 }
                 else
                 {
-                    var pp = trances.OrderBy(t => DateTime.Parse(t["scanDate"].ToString())).ToList();
-                    trances = new JArray(pp);
+                    var sorted = traces.OrderBy(t => DateTime.Parse(t["scanDate"].ToString())).ToList();
+                    traces = new JArray(sorted);
                     string info = "";
                     string type = "";
-                    if (trances[trances.Count - 1]["desc"].ToString().IndexOf("签收") != -1)
+                    if (traces[traces.Count - 1]["desc"].ToString().IndexOf("签收") != -1)
                     {
                         type = "已签收";
                     }
-                    else if (trances[trances.Count - 1]["scanType"].ToString().IndexOf("代收") != -1)
+                    else if (traces[traces.Count - 1]["scanType"].ToString().IndexOf("代收") != -1)
                     {
                         type = "代收";
                     }
                     else type = "运输中";
-                    for (int i = trances.Count - 1; i > -1; i--)
+                    for (int i = traces.Count - 1; i > -1; i--)
                     {
-                        JObject obj2 = trances[i] as JObject;
-                        info = info + obj2["scanDate"].ToString() + " | " + obj2["desc"]?.ToString() + "\n\n";
+                        JObject trace = traces[i] as JObject;
+                        info = info + trace["scanDate"].ToString() + " | " + trace["desc"]?.ToString() + "\n\n";
                     }
                     if (info.IndexOf("退回") != -1)
                     {
                         type = "异常件";
                     }
-                    DateTime sendTime = Convert.ToDateTime(trances[0]["scanDate"]);
-                    DateTime newTime = Convert.ToDateTime(trances[trances.Count - 1]["scanDate"]);
+                    DateTime sendTime = Convert.ToDateTime(traces[0]["scanDate"]);
+                    DateTime newTime = Convert.ToDateTime(traces[traces.Count - 1]["scanDate"]);
                     var comTime = Tool.time2hour((newTime - sendTime).TotalHours.ToString());
                     var sendTimeToNow = Tool.time2hour((DateTime.Now - sendTime).TotalHours.ToString());
                     var newTimeToNow = Tool.time2hour((DateTime.Now - newTime).TotalHours.ToString());
@@ -125,15 +125,15 @@ namespace SolvaRen.KuaiDi
                             new_time_to_now='{11}'
                             WHERE order_number = '{12}';",
                             taskId,
-                            trances.Count,
+                            traces.Count,
                             time,
                             Tool.resetInfoStr(info),
                             Tool.resetInfoStr(type),
-                            Tool.resetInfoStr(trances[0]["scanDate"]),
-                            Tool.resetInfoStr(trances[trances.Count - 1]["scanDate"]),
+                            Tool.resetInfoStr(traces[0]["scanDate"]),
+                            Tool.resetInfoStr(traces[traces.Count - 1]["scanDate"]),
                             Tool.resetInfoStr(comTime),
-                            Tool.resetInfoStr(trances[trances.Count - 1]["scanProv"]),
-                            Tool.resetInfoStr(trances[trances.Count - 1]["scanCity"]),
+                            Tool.resetInfoStr(traces[traces.Count - 1]["scanProv"]),
+                            Tool.resetInfoStr(traces[traces.Count - 1]["scanCity"]),
                             Tool.resetInfoStr(sendTimeToNow),
                             Tool.resetInfoStr(newTimeToNow),
                             Tool.resetInfoStr(item)));

@@ -31,11 +31,11 @@ namespace SolvaRen.Win
             this.company.SelectedIndex = int.Parse(Tool.getConfig("RULE_INDEX"));
             // Set only after the initial selection so the SelectionChanged raised by setting
             // SelectedIndex does not load before the flag is up; the explicit load follows.
-            this.isOK = true;
+            this.loaded = true;
             this.selectedChange();
         }
 
-        bool isOK = false;
+        bool loaded = false;
 
         public void selectedChange() {
 
@@ -158,7 +158,7 @@ namespace SolvaRen.Win
         private void company_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Ignores selection changes raised while the constructor is still setting up.
-            if (this.isOK)
+            if (this.loaded)
             {
                 this.selectedChange();
             }

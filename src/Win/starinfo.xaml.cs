@@ -118,8 +118,8 @@ namespace SolvaRen.Win
 
             // The reload runs off the UI thread while the loading overlay covers the grid.
             // tableInitTask swaps the overlay back when it finishes.
-            System.Threading.Thread taikout = new System.Threading.Thread(tableInitTask);
-            taikout.Start();
+            System.Threading.Thread thread = new System.Threading.Thread(tableInitTask);
+            thread.Start();
         }
 
         public void changeTabel(object sender, EventArgs e)
@@ -139,8 +139,8 @@ namespace SolvaRen.Win
         {
             if (dataGrid.SelectedItem == null)
                 return;
-            DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
-            new SolvaRen.Win.OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", rowView["company"], rowView["order_number"], rowView["info"])).ShowDialog();
+            DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
+            new SolvaRen.Win.OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", row["company"], row["order_number"], row["info"])).ShowDialog();
         }
 
 
@@ -153,9 +153,9 @@ namespace SolvaRen.Win
         {
             if (dataGrid.SelectedItem == null)
                 return;
-            DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
+            DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
             SolvaRen.Win.OrderRemake orderRemake = new SolvaRen.Win.OrderRemake();
-            orderRemake.remarkText.Text = rowView["remark"].ToString();
+            orderRemake.remarkText.Text = row["remark"].ToString();
             orderRemake.ShowDialog();
             if (!orderRemake.isOK)
             {
@@ -163,7 +163,7 @@ namespace SolvaRen.Win
                 return;
             }
             //  写入库
-            Util.SQLite.ExecuteSql(string.Format("UPDATE 'task_star' SET remark = '{0}' WHERE id = {1};", (orderRemake.remarkStr ?? "").Replace("'", "''"), rowView["id"]));
+            Util.SQLite.ExecuteSql(string.Format("UPDATE 'task_star' SET remark = '{0}' WHERE id = {1};", (orderRemake.remarkStr ?? "").Replace("'", "''"), row["id"]));
             MessageBox.Show("备注添加成功", "提示");
             tableInit();
         }
@@ -171,14 +171,14 @@ namespace SolvaRen.Win
         {
             if (dataGrid.SelectedItem == null)
                 return;
-            DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
-            Util.Tool.openExplore(string.Format("https://www.baidu.com/s?ie=utf-8&f=8&rsv_bp=1&ch=1&wd={0}{1}快递", rowView["order_number"], rowView["company"]));
+            DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
+            Util.Tool.openExplore(string.Format("https://www.baidu.com/s?ie=utf-8&f=8&rsv_bp=1&ch=1&wd={0}{1}快递", row["order_number"], row["company"]));
         }
 
         private void btnStar(object sender, RoutedEventArgs e)
         {
-            DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
-            string orderNumber = rowView["order_number"].ToString().Replace("'", "''");
+            DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
+            string orderNumber = row["order_number"].ToString().Replace("'", "''");
             // The delete is by order number, so every bookmark row with this number is removed,
             // not just the clicked one.
             Util.SQLite.ExecuteSql(string.Format("DELETE FROM 'task_star' WHERE order_number = '{0}';", orderNumber));
@@ -186,7 +186,7 @@ namespace SolvaRen.Win
             // above still stands and the list still reloads.
             try
             {
-                Util.SQLite.ExecuteSql(string.Format("UPDATE 'task_item_{0}' SET is_star = '0' WHERE order_number = '{1}';", rowView["task_id"].ToString().Replace("'", "''"), orderNumber));
+                Util.SQLite.ExecuteSql(string.Format("UPDATE 'task_item_{0}' SET is_star = '0' WHERE order_number = '{1}';", row["task_id"].ToString().Replace("'", "''"), orderNumber));
             }
             catch { }
             tableInit();
@@ -319,15 +319,15 @@ namespace SolvaRen.Win
 
             // The table is captured before the thread starts. The note goes on every row of the
             // current tab, not just the selected row.
-            DataTable aDt = viewDtArr[tabControl.SelectedIndex];
+            DataTable dt = viewDtArr[tabControl.SelectedIndex];
 
-            System.Threading.Thread taikout = new System.Threading.Thread(() =>
+            System.Threading.Thread thread = new System.Threading.Thread(() =>
                 {
-                    for (int i = 0; i < aDt.Rows.Count; i++)
+                    for (int i = 0; i < dt.Rows.Count; i++)
                     {
                         // One UPDATE per row by id. Every row gets the same remark text, with
                         // quotes doubled for the literal.
-                        Util.SQLite.ExecuteSql(string.Format("UPDATE 'task_star' SET remark = '{0}' WHERE id = {1};", (orderRemake.remarkStr ?? "").Replace("'", "''"), aDt.Rows[i]["id"]));
+                        Util.SQLite.ExecuteSql(string.Format("UPDATE 'task_star' SET remark = '{0}' WHERE id = {1};", (orderRemake.remarkStr ?? "").Replace("'", "''"), dt.Rows[i]["id"]));
                     }
                     // The message box and reload must run on the UI thread, so they are marshalled
                     // back after the loop.
@@ -337,7 +337,7 @@ namespace SolvaRen.Win
                         tableInit();
                     }));
                 });
-            taikout.Start();
+            thread.Start();
 
         }
 
@@ -354,8 +354,8 @@ namespace SolvaRen.Win
         {
             if (dataGrid.SelectedItem == null)
                 return;
-            DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
-            string copyStr = rowView["order_number"].ToString();
+            DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
+            string copyStr = row["order_number"].ToString();
             Clipboard.SetDataObject(copyStr);
             MessageBox.Show("单号 " + copyStr + " 已复制", "提示");
         }
@@ -403,19 +403,19 @@ namespace SolvaRen.Win
 
         private void MenuItem_Click(object sender, RoutedEventArgs e)
         {
-            DataRowView row = (DataRowView)dataGrid.SelectedItem;
-            if (row == null)
+            DataRowView rowView = (DataRowView)dataGrid.SelectedItem;
+            if (rowView == null)
             {
                 dataGridMenu.Visibility = System.Windows.Visibility.Hidden;
                 return;
             }
-            Console.WriteLine(row.Row.ToString());
+            Console.WriteLine(rowView.Row.ToString());
         }
 
         private void dataGridMenu_Opened(object sender, RoutedEventArgs e)
         {
-            DataRowView row = (DataRowView)dataGrid.SelectedItem;
-            if (row == null)
+            DataRowView rowView = (DataRowView)dataGrid.SelectedItem;
+            if (rowView == null)
             {
                 // Right-clicking with nothing selected selects the first row, so the menu handlers
                 // have a SelectedItem to read.
@@ -425,8 +425,8 @@ namespace SolvaRen.Win
 
         private void dataGrid_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            DataRowView row = (DataRowView)dataGrid.SelectedItem;
-            if (row == null)
+            DataRowView rowView = (DataRowView)dataGrid.SelectedItem;
+            if (rowView == null)
             {
                 // A double-click with no selection falls back to the first row before the details
                 // are shown; a tab with no rows shows nothing.
@@ -438,8 +438,8 @@ namespace SolvaRen.Win
             }
             // 打开物流详情
             // 双击打开订单详情
-            DataRow rowView = ((DataRowView)dataGrid.SelectedItem).Row;
-            new SolvaRen.Win.OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", rowView["company"], rowView["order_number"], rowView["info"])).ShowDialog();
+            DataRow row = ((DataRowView)dataGrid.SelectedItem).Row;
+            new SolvaRen.Win.OrderMessage("物流信息", string.Format("快递公司：{0}   单号：{1}\n\n{2}", row["company"], row["order_number"], row["info"])).ShowDialog();
         }
     }
 }
