@@ -153,8 +153,8 @@ namespace SolvaRen.Util
         /// </summary>
         public static void wuliuReSet(string company, string taskId)
         {
-            List<string>[] keys = new List<string>[3];
-            for (int k = 0; k < 3; k++)
+            List<string>[] keys = new List<string>[WULIU_KEYS.GetLength(0)];
+            for (int k = 0; k < keys.Length; k++)
             {
                 keys[k] = splitLines(getWuliuKey(company, k));
             }
