@@ -1,16 +1,12 @@
 using Newtonsoft.Json.Linq;
-using SolvaRen.API;
 using SolvaRen.Util;
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Runtime.ConstrainedExecution;
 using System.Security.Cryptography;
 using System.Text;
-using System.Windows;
 
 namespace SolvaRen.KuaiDi
 {

@@ -1,9 +1,6 @@
-using Newtonsoft.Json.Linq;
 using SolvaRen.API;
-using SolvaRen.Util;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Forms;
 
 namespace SolvaRen.PageView
 {

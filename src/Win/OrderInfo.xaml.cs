@@ -1,7 +1,3 @@
-using NPOI.HSSF.Util;
-using NPOI.SS.UserModel;
-using NPOI.XSSF.UserModel;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
@@ -23,7 +19,6 @@ namespace SolvaRen.Win
         private DataRow orderRowInfo;
         private List<DataTable> viewDtArr = new List<DataTable>();
         private String queryKey = "";
-        private bool isDayTime = false;
         public OrderInfo(DataTable order)
         {
             InitializeComponent();

@@ -1,16 +1,8 @@
-using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using SolvaRen.Util;
 using Newtonsoft.Json.Linq;
-using System.Net.Http;
-using System.Web;
-using System.Net.NetworkInformation;
-using System.Windows.Threading;
-using SolvaRen.Controller;
-using System.Speech.Synthesis;
-using System.Windows.Media.Animation;
 
 namespace SolvaRen.Win
 {
