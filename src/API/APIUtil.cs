@@ -122,7 +122,7 @@ namespace SolvaRen.API
             {
                 return false;
             }
-            Common.ZHUZHUYUN_APPPID = (string)obj["data"]["appid"];
+            Common.ZHUZHUYUN_APPID = (string)obj["data"]["appid"];
             Common.ZHUZHUYUN_OUTERID = (string)obj["data"]["outerid"];
             return true;
         }

@@ -111,7 +111,7 @@ namespace SolvaRen.PageView
                     Common.login = true;
                     try
                     {
-                        string postUrl = Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
+                        string postUrl = Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID;
                         HttpUtil.Post(postUrl, new Dictionary<string, string>(), Common.cookie);
                     }
                     catch (Exception)

@@ -11,7 +11,7 @@ namespace SolvaRen.Util
         public static bool login = false;
         // 为 true 时主界面持续刷新任务进度
         public static bool needUpdateRate = false;
-        public static string ZHUZHUYUN_APPPID = "";
+        public static string ZHUZHUYUN_APPID = "";
         public static string ZHUZHUYUN_OUTERID = "";
         public static CookieContainer cookie = new CookieContainer();
     }

@@ -23,7 +23,7 @@ namespace SolvaRen.Tests
 
             Assert.True(APIUtil.getZhuZhuYunKey());
             Assert.Equal(phone, Common.ZHUZHUYUN_OUTERID);
-            string welcome = HttpUtil.Post(Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID,
+            string welcome = HttpUtil.Post(Tool.getConfig("WELCOME_URL") + "?appid=" + Common.ZHUZHUYUN_APPID + "&outerid=" + Common.ZHUZHUYUN_OUTERID,
                 new Dictionary<string, string>(), Common.cookie);
             Assert.True((bool)JObject.Parse(welcome)["success"]);
 
